@@ -1,0 +1,6 @@
+namespace ElnoVel.SourceData.Import;
+
+/// <summary>Keeps uploaded xlsx files and reads their rows.</summary>
+public partial interface ISourceDataImportService
+{
+}

@@ -1,0 +1,6 @@
+namespace ElnoVel.SourceData.MasterData;
+
+public class MasterDataContainerUpdateCommand
+{
+    public int MasterDataContainerId { get; set; }
+}

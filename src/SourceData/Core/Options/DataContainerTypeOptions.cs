@@ -1,0 +1,7 @@
+namespace ElnoVel.SourceData.Options;
+
+/// <summary>Section "DataContainer" of appsettings.</summary>
+public class DataContainerTypeOptions
+{
+    public bool DataContainerMasterDataTypeAllowed { get; set; }
+}

@@ -1,0 +1,31 @@
+using ElnoVel.SourceData.Data;
+using ElnoVel.SourceData.Definition;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace ElnoVel.SourceData.Transformation;
+
+/// <summary>Transformations: definitions, groups and steps (TransformationService.Definitions.cs) and runs, checks and
+/// updates (TransformationService.Runs.cs).</summary>
+public partial interface ITransformationService
+{
+}
+
+public partial class TransformationService : ITransformationService
+{
+    private readonly SourceDataDbContext _db;
+    private readonly ISourceDataDefinitionService _definitionService;
+    private readonly ISourceDataService _sourceDataService;
+    private readonly IServiceScopeFactory _scopeFactory;
+    private readonly ILogger<TransformationService> _logger;
+
+    public TransformationService(SourceDataDbContext db, ISourceDataDefinitionService definitionService, ISourceDataService sourceDataService,
+        IServiceScopeFactory scopeFactory, ILogger<TransformationService> logger)
+    {
+        _db = db;
+        _definitionService = definitionService;
+        _sourceDataService = sourceDataService;
+        _scopeFactory = scopeFactory;
+        _logger = logger;
+    }
+}
