@@ -9,6 +9,9 @@ namespace ElnoVel.SourceData.Transformation;
 /// updates (TransformationService.Runs.cs).</summary>
 public partial interface ITransformationService
 {
+    /// <summary>The SELECT that the transformation's steps compose, up to and including the given step (all steps
+    /// when null), each step wrapping the one before.</summary>
+    Task<string> ComposeSelectSqlAsync(int transformationId, int? stepId = null);
 }
 
 public partial class TransformationService : ITransformationService
@@ -28,4 +31,6 @@ public partial class TransformationService : ITransformationService
         _scopeFactory = scopeFactory;
         _logger = logger;
     }
+
+    public Task<string> ComposeSelectSqlAsync(int transformationId, int? stepId = null) => throw new NotImplementedException();
 }
