@@ -1,6 +1,7 @@
 using ElnoVel.SourceData.Data;
 using ElnoVel.SourceData.Definition;
 using ElnoVel.SourceData.Organigram;
+using ElnoVel.SourceData.Specialty;
 using ElnoVel.SourceData.Transformation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -18,6 +19,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IOrganigramClaimService, OrganigramClaimService>();
         services.AddScoped<IInternalReportService, ReportService>();
         services.AddScoped<ITransformationService, TransformationService>();
+        services.AddScoped<SpecialtyService>();
+        services.AddScoped<ISpecialtyService>(sp => sp.GetRequiredService<SpecialtyService>());
+        services.AddScoped<ISpecialtyService2>(sp => sp.GetRequiredService<SpecialtyService>());
         return services;
     }
 }
