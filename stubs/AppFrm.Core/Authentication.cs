@@ -5,6 +5,7 @@ using AppFrm.Core.EntityFramework;
 using AppFrm.Core.FileDownloadTokens;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -87,6 +88,13 @@ public class FileDownloadTokenAuthenticationHandler : AuthenticationHandler<Auth
         using var db = _dbFactory.Create();
         var principal = await UserClaims.CreatePrincipalAsync(db, _providers, Scheme.Name, userId: sub);
         return principal == null ? AuthenticateResult.Fail("Unknown user") : AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme.Name));
+    }
+
+    /// <summary>A request with an unknown or used token is forbidden.</summary>
+    protected override Task HandleChallengeAsync(AuthenticationProperties properties)
+    {
+        Response.StatusCode = Request.Query.ContainsKey("FDT") ? StatusCodes.Status403Forbidden : StatusCodes.Status401Unauthorized;
+        return Task.CompletedTask;
     }
 }
 
