@@ -1,5 +1,7 @@
 using ElnoVel.SourceData.Data;
 using ElnoVel.SourceData.Definition;
+using ElnoVel.SourceData.Export;
+using ElnoVel.SourceData.Import;
 using ElnoVel.SourceData.Organigram;
 using ElnoVel.SourceData.Transformation;
 using Microsoft.EntityFrameworkCore;
@@ -18,6 +20,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IOrganigramClaimService, OrganigramClaimService>();
         services.AddScoped<IInternalReportService, ReportService>();
         services.AddScoped<ITransformationService, TransformationService>();
+        services.AddScoped<ISourceDataExportService, SourceDataExportService>();
+        services.AddSingleton<ISourceDataImportService, SourceDataImportService>();
         return services;
     }
 }
