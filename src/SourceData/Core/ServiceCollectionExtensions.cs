@@ -1,5 +1,7 @@
 using ElnoVel.SourceData.Data;
 using ElnoVel.SourceData.Definition;
+using ElnoVel.SourceData.Export;
+using ElnoVel.SourceData.Import;
 using ElnoVel.SourceData.Organigram;
 using ElnoVel.SourceData.Specialty;
 using ElnoVel.SourceData.Transformation;
@@ -22,6 +24,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<SpecialtyService>();
         services.AddScoped<ISpecialtyService>(sp => sp.GetRequiredService<SpecialtyService>());
         services.AddScoped<ISpecialtyService2>(sp => sp.GetRequiredService<SpecialtyService>());
+        services.AddScoped<ISourceDataExportService, SourceDataExportService>();
+        services.AddSingleton<ISourceDataImportService, SourceDataImportService>();
         return services;
     }
 }
