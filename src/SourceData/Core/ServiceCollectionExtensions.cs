@@ -1,4 +1,6 @@
 using ElnoVel.SourceData.Data;
+using ElnoVel.SourceData.DataCleansings.Configuration;
+using ElnoVel.SourceData.DataCleansings.Execution;
 using ElnoVel.SourceData.Definition;
 using ElnoVel.SourceData.Organigram;
 using ElnoVel.SourceData.Transformation;
@@ -18,6 +20,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IOrganigramClaimService, OrganigramClaimService>();
         services.AddScoped<IInternalReportService, ReportService>();
         services.AddScoped<ITransformationService, TransformationService>();
+        services.AddScoped<IDataCleansingService, DataCleansingService>();
+        services.AddScoped<IDataCleansingRunnerService, DataCleansingRunnerService>();
+        services.AddScoped<IDataContainerSavedViewService, DataContainerSavedViewService>();
         return services;
     }
 }
