@@ -1,4 +1,6 @@
 using ElnoVel.SourceData.Data;
+using ElnoVel.SourceData.DataCleansings.Configuration;
+using ElnoVel.SourceData.DataCleansings.Execution;
 using ElnoVel.SourceData.Definition;
 using ElnoVel.SourceData.Export;
 using ElnoVel.SourceData.Import;
@@ -26,6 +28,9 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ISpecialtyService2>(sp => sp.GetRequiredService<SpecialtyService>());
         services.AddScoped<ISourceDataExportService, SourceDataExportService>();
         services.AddSingleton<ISourceDataImportService, SourceDataImportService>();
+        services.AddScoped<IDataCleansingService, DataCleansingService>();
+        services.AddScoped<IDataCleansingRunnerService, DataCleansingRunnerService>();
+        services.AddScoped<IDataContainerSavedViewService, DataContainerSavedViewService>();
         return services;
     }
 }
