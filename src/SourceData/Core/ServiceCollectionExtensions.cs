@@ -18,6 +18,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IOrganigramClaimService, OrganigramClaimService>();
         services.AddScoped<IInternalReportService, ReportService>();
         services.AddScoped<ITransformationService, TransformationService>();
+        services.AddHostedService<TransformationUpdateWorker>();
         return services;
     }
 }
