@@ -62,17 +62,18 @@ public partial class TransformationService
     public Task<TransformationUpdate> GetTransformationTargetTableUpdateStatus(int definitionId) =>
         LatestAsync(TransformationUpdateKind.Transformation, definitionId);
 
-    /// <summary>Queued updates of the container become Cancelled; a running one is asked to stop (its changes roll back).</summary>
+    /// <summary>A running update of the container is asked to stop (its changes roll back at its next statement); queued ones
+    /// become Cancelled. The running one goes first: the queue write waits for the worker's transaction.</summary>
     public async Task CancelTransformationForDataContainerAsync(int targetDataContainerId)
     {
-        await _db.TransformationUpdates.Where(u => u.TargetDataContainerId == targetDataContainerId && u.Status == TransformationUpdateStatus.Queued)
-            .ExecuteUpdateAsync(s => s.SetProperty(u => u.Status, TransformationUpdateStatus.Cancelled).SetProperty(u => u.FinishedAt, DateTime.UtcNow)
-                .SetProperty(u => u.Message, "Cancelled"));
         var running = await _db.TransformationUpdates.AsNoTracking()
             .Where(u => u.TargetDataContainerId == targetDataContainerId && u.Status == TransformationUpdateStatus.Running).Select(u => u.Id).ToListAsync();
         foreach (var id in running)
             if (TransformationUpdateWorker.Running.TryGetValue(id, out var cancellation))
                 cancellation.Cancel();
+        await _db.TransformationUpdates.Where(u => u.TargetDataContainerId == targetDataContainerId && u.Status == TransformationUpdateStatus.Queued)
+            .ExecuteUpdateAsync(s => s.SetProperty(u => u.Status, TransformationUpdateStatus.Cancelled).SetProperty(u => u.FinishedAt, DateTime.UtcNow)
+                .SetProperty(u => u.Message, "Cancelled"));
     }
 
     public Task<List<TransformationUpdateLog>> GetDataTransformationLogsAsync(int dataContainerId) =>
