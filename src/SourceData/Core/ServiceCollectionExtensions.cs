@@ -31,6 +31,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IDataCleansingService, DataCleansingService>();
         services.AddScoped<IDataCleansingRunnerService, DataCleansingRunnerService>();
         services.AddScoped<IDataContainerSavedViewService, DataContainerSavedViewService>();
+        services.AddHostedService<TransformationUpdateWorker>();
         return services;
     }
 }
