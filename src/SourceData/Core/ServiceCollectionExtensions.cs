@@ -15,6 +15,7 @@ public static class ServiceCollectionExtensions
         services.AddDbContext<SourceDataDbContext>(o => o.UseSqlite(configuration.GetConnectionString("SourceData")));
         services.AddScoped<ISourceDataDefinitionService, SourceDataDefinitionService>();
         services.AddScoped<ISourceDataService, SourceDataService>();
+        services.AddScoped<IDataContainerSettingsService, DataContainerSettingsService>();
         services.AddSingleton<IOrganigramClaimService, OrganigramClaimService>();
         services.AddScoped<IInternalReportService, ReportService>();
         services.AddScoped<ITransformationService, TransformationService>();
