@@ -88,6 +88,9 @@ public class FileDownloadTokenAuthenticationHandler : AuthenticationHandler<Auth
         var principal = await UserClaims.CreatePrincipalAsync(db, _providers, Scheme.Name, userId: sub);
         return principal == null ? AuthenticateResult.Fail("Unknown user") : AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme.Name));
     }
+
+    /// <summary>A missing, made-up or used token is refused (403): this scheme has no sign-in to ask for.</summary>
+    protected override Task HandleChallengeAsync(AuthenticationProperties properties) => HandleForbiddenAsync(properties);
 }
 
 /// <summary>Adds one "Permission:x" policy per permission that a module declares: claim permission = x.</summary>
