@@ -69,6 +69,7 @@ public class DataContainerDataSource : IDataSource
         }
 
         model.AddElement(sourceDataEntityType);
+        entityContainer.AddEntitySet(sourceDataDefinition.DbTableName, sourceDataEntityType);
 
         return model;
     }
@@ -98,73 +99,66 @@ public class DataContainerDataSource : IDataSource
             // Find takes the first company column; any later one is treated as an ordinary column.
             var companyColumn = sourceDataAndRows.SourceDataDefinition.Columns.Find(c => c.IsCompanyId);
 
-            // Company filtering is optional, only applied when the data container has a company column
-            if (companyColumn is not null)
+            // Company filtering applies only when the data container has a company column; without one every row is served
+            // Check all rows: determine the filtering column for each row, then decide whether to serve the row
+            var dataContainerClaims = sourceDataAndRows.SourceDataDefinition.Claims;
+
+            foreach (var row in sourceDataAndRows.Rows)
             {
-                // Check all rows: determine the filtering column for each row, then decide whether to serve the row
-                var dataContainerClaims = sourceDataAndRows.SourceDataDefinition.Claims;
+                var pa = new PropertyAccessor(row);
+                var edmEntityObject = new EdmEntityObject(entityType);
+                var serveRow = false;
 
-                foreach (var row in sourceDataAndRows.Rows)
+                foreach (var column in sourceDataAndRows.SourceDataDefinition.Columns)
                 {
-                    var pa = new PropertyAccessor(row);
-                    var edmEntityObject = new EdmEntityObject(entityType);
-                    var serveRow = false;
+                    // Inherited columns take the container's claims, and their own claims are
+                    // then ignored; otherwise only the column's own claims count.
+                    var claimNames = column.ClaimsAreInherited
+                        ? dataContainerClaims.Select(c => c.ClaimName).ToList()
+                        : column.Claims.Select(c => c.ClaimName).ToList();
 
-                    foreach (var column in sourceDataAndRows.SourceDataDefinition.Columns)
+                    var hasAnyClaim = claimNames.Any();
+
+                    if (hasAnyClaim)
                     {
-                        // Inherited columns take the container's claims, and their own claims are
-                        // then ignored; otherwise only the column's own claims count.
-                        var claimNames = column.ClaimsAreInherited
-                            ? dataContainerClaims.Select(c => c.ClaimName).ToList()
-                            : column.Claims.Select(c => c.ClaimName).ToList();
+                        // A null company value (or no company column) becomes the empty string, so
+                        // the permission check is still asked rather than the row being skipped.
+                        var rowCompanyId = (companyColumn is null ? null : pa[companyColumn.DbColumnName].Value)?.ToString() ?? "";
 
-                        var hasAnyClaim = claimNames.Any();
+                        // The result of the authentication filtering
+                        var hasAccess = await _organigramClaimService.HasUserPermissionToSzervezetiEgyseg(
+                            rowCompanyId,
+                            claimNames,
+                            userName
+                        );
 
-                        if (hasAnyClaim)
+                        if (hasAccess)
                         {
-                            // A null company value becomes the empty string, so the permission
-                            // check is still asked rather than the row being skipped.
-                            var rowCompanyId = pa[companyColumn.DbColumnName].Value?.ToString() ?? "";
+                            // One visible column is enough to serve the row; the others stay
+                            // blank, so a served row can still carry nulls.
+                            serveRow = true;
 
-                            // The result of the authentication filtering
-                            var hasAccess = await _organigramClaimService.HasUserPermissionToSzervezetiEgyseg(
-                                rowCompanyId,
-                                claimNames,
-                                userName
-                            );
-
-                            if (hasAccess)
-                            {
-                                // One visible column is enough to serve the row; the others stay
-                                // blank, so a served row can still carry nulls.
-                                serveRow = true;
-
-                                edmEntityObject.TrySetPropertyValue(column.DbColumnName, pa[column.DbColumnName].Value);
-                            }
-                            else
-                            {
-                                // Blanked rather than left unset, so the entity carries an
-                                // explicit null for the hidden value.
-                                edmEntityObject.TrySetPropertyValue(column.DbColumnName, null);
-                            }
+                            edmEntityObject.TrySetPropertyValue(column.DbColumnName, pa[column.DbColumnName].Value);
                         }
-                        else // Column has no claims
+                        else
                         {
-                            // A column with no claims, own or inherited, is blanked on every row,
-                            // and it never makes a row visible.
+                            // Blanked rather than left unset, so the entity carries an
+                            // explicit null for the hidden value.
                             edmEntityObject.TrySetPropertyValue(column.DbColumnName, null);
                         }
                     }
-
-                    if (serveRow)
+                    else // Column has no claims
                     {
-                        collection.Add(edmEntityObject);
+                        // A column with no claims, own or inherited, is blanked on every row,
+                        // and it never makes a row visible.
+                        edmEntityObject.TrySetPropertyValue(column.DbColumnName, null);
                     }
                 }
 
-                // When there is no company column, this return is skipped and the collection comes
-                // back as it was passed in, with no rows added.
-                return collection;
+                if (serveRow || companyColumn is null)
+                {
+                    collection.Add(edmEntityObject);
+                }
             }
         }
 
