@@ -282,7 +282,7 @@ public class ReportController : ControllerBase
     /// This handler builds the tab filter without checking the container type, unlike the data
     /// listing above.
     /// </summary>
-    [HttpGet("Data/{dataContainerId}/Count")]
+    [HttpGet("Data/{reportId}/Count")]
     [AuthorizeReportAdminSpecialtyOwnerSpecialtyReferent(true)]
     public async Task<IActionResult> GetDataTotalCount(int reportId, SimpleReportTabType tabType, [FromQuery] string modificationFilters, [FromQuery] string loadOptions)
     {
