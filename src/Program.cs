@@ -18,7 +18,7 @@ builder.Services.Configure<DataContainerTypeOptions>(builder.Configuration.GetSe
 
 var app = builder.Build();
 
-await ServiceCollectionExtensions.SeedUsersAsync(app.Services, app.Configuration);
+await AppFrm.Core.ServiceCollectionExtensions.SeedUsersAsync(app.Services, app.Configuration);
 using (var scope = app.Services.CreateScope())
     await scope.ServiceProvider.GetRequiredService<SourceDataDbContext>().Database.EnsureCreatedAsync();
 await ApplicationMigrationRunner.RunAsync<ApplicationDataMigration>(app.Services);
