@@ -2,6 +2,7 @@ using ElnoVel.SourceData.Data;
 using ElnoVel.SourceData.Definition;
 using ElnoVel.SourceData.Organigram;
 using ElnoVel.SourceData.Transformation;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,6 +18,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ISourceDataService, SourceDataService>();
         services.AddSingleton<IOrganigramClaimService, OrganigramClaimService>();
         services.AddScoped<IInternalReportService, ReportService>();
+        services.Configure<MvcOptions>(o => o.Filters.Add<ReportExceptionFilter>());
         services.AddScoped<ITransformationService, TransformationService>();
         return services;
     }
