@@ -7,6 +7,7 @@ using ElnoVel.SourceData.Import;
 using ElnoVel.SourceData.Organigram;
 using ElnoVel.SourceData.Specialty;
 using ElnoVel.SourceData.Transformation;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,6 +24,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IDataContainerSettingsService, DataContainerSettingsService>();
         services.AddSingleton<IOrganigramClaimService, OrganigramClaimService>();
         services.AddScoped<IInternalReportService, ReportService>();
+        services.Configure<MvcOptions>(o => o.Filters.Add<ReportExceptionFilter>());
         services.AddScoped<ITransformationService, TransformationService>();
         services.AddScoped<SpecialtyService>();
         services.AddScoped<ISpecialtyService>(sp => sp.GetRequiredService<SpecialtyService>());
