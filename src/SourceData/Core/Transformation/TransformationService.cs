@@ -32,5 +32,5 @@ public partial class TransformationService : ITransformationService
         _logger = logger;
     }
 
-    public Task<string> ComposeSelectSqlAsync(int transformationId, int? stepId = null) => throw new NotImplementedException();
+    public async Task<string> ComposeSelectSqlAsync(int transformationId, int? stepId = null) => (await ComposeAsync(transformationId, stepId)).Sql;
 }

@@ -10,8 +10,11 @@ namespace ElnoVel.SourceData.Transformation.Steps
         public int? DataContainerId { get; set; }
         public int? TransformationId { get; set; }
     }
+}
 
-    public class ModifySourceTransformationStepCommand : StepDataSource
+namespace ElnoVel.SourceData.Transformation
+{
+    public class ModifySourceTransformationStepCommand : Steps.StepDataSource
     {
     }
 }
