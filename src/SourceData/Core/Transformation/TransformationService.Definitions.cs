@@ -19,14 +19,6 @@ using StepType = ElnoVel.SourceData.Transformation.DTOs.TransformationStepType;
 
 namespace ElnoVel.SourceData.Transformation;
 
-/// <summary>A step a user can add: its type, name and the settings it needs (for a custom step, its parameters).</summary>
-public class TransformationStepDefinition
-{
-    public StepType StepType { get; set; }
-    public string Name { get; set; }
-    public List<string> Parameters { get; set; } = new();
-}
-
 public partial interface ITransformationService
 {
     Task<List<DataTransformation>> GetAllTransformationAsync();
@@ -51,7 +43,8 @@ public partial interface ITransformationService
     Task<List<TransformationStep>> GetTransformationStepsAsync(int id);
     Task<TransformationStep> GetTransformationStepAsync(int id, int stepId);
     Task RemoveDataTransformationStepAsync(int id, int stepId);
-    Task<List<TransformationStepDefinition>> GetTransformationStepDefinitions();
+    /// <summary>The step types a user can add, each with the settings it needs.</summary>
+    Task<Dictionary<StepType, List<string>>> GetTransformationStepDefinitions();
     Task ModifySourceStepAsync(int id, ModifySourceTransformationStepCommand command);
     Task<int> AddSelectColumnsStepAsync(int id, AddSelectColumnsStepCommand command);
     Task ModifySelectColumnsStep(int id, ModifySelectColumnsStepCommand command);
@@ -83,7 +76,7 @@ public partial interface ITransformationService
 
 public partial class TransformationService
 {
-    /// <summary>The step type of each step command (a Modify command derives from its Add command).</summary>
+    /// <summary>The step type of each command (a Modify command derives from its Add command).</summary>
     private static readonly Dictionary<Type, StepType> StepTypes = new()
     {
         [typeof(ModifySourceTransformationStepCommand)] = StepType.Source, [typeof(AddSelectColumnsStepCommand)] = StepType.SelectColumns,
@@ -95,24 +88,14 @@ public partial class TransformationService
         [typeof(AddRawSqlStepCommand)] = StepType.RawSql
     };
 
-    /// <summary>All transformations with their steps, in their order.</summary>
-    public async Task<List<DataTransformation>> GetAllTransformationAsync()
-    {
-        var all = await _db.Transformations.AsNoTracking().Include(t => t.Steps).OrderBy(t => t.Order).ThenBy(t => t.Id).ToListAsync();
-        all.ForEach(t => t.Steps = t.Steps.OrderBy(s => s.Order).ToList());
-        return all;
-    }
+    public Task<List<DataTransformation>> GetAllTransformationAsync() => WithSteps.OrderBy(t => t.Order).ThenBy(t => t.Id).ToListAsync();
 
-    /// <summary>All transformations without steps, by name.</summary>
+    /// <summary>Without steps, by name.</summary>
     public Task<List<DataTransformation>> ListTransformationsAsync() => _db.Transformations.AsNoTracking().OrderBy(t => t.Name).ToListAsync();
 
-    public async Task<DataTransformation> GetTransformationAsync(int id)
-    {
-        var transformation = await _db.Transformations.AsNoTracking().Include(t => t.Steps).FirstOrDefaultAsync(t => t.Id == id);
-        if (transformation != null)
-            transformation.Steps = transformation.Steps.OrderBy(s => s.Order).ToList();
-        return transformation;
-    }
+    public Task<DataTransformation> GetTransformationAsync(int id) => WithSteps.FirstOrDefaultAsync(t => t.Id == id);
+
+    private IQueryable<DataTransformation> WithSteps => _db.Transformations.AsNoTracking().Include(t => t.Steps.OrderBy(s => s.Order));
 
     public Task<bool> GetTransformationExistsAsync(string transformationName) => GetTransformationExistsExceptThisAsync(transformationName, 0);
 
@@ -165,7 +148,6 @@ public partial class TransformationService
         await _db.SaveChangesAsync();
     }
 
-    /// <summary>A copy with all its steps, in the same group, under the new name; answers its id.</summary>
     public async Task<int> CloneTransformationAsync(CloneTransformationCommand command)
     {
         var original = await LoadAsync(command.TransformationId);
@@ -202,7 +184,6 @@ public partial class TransformationService
         await _db.SaveChangesAsync();
     }
 
-    /// <summary>Removes the group; its transformations lose the group.</summary>
     public async Task RemoveDataTransformationGroupAsync(int groupId)
     {
         var group = await GroupAsync(groupId);
@@ -232,7 +213,6 @@ public partial class TransformationService
     public Task<TransformationStep> GetTransformationStepAsync(int id, int stepId) =>
         _db.TransformationSteps.AsNoTracking().FirstOrDefaultAsync(s => s.TransformationId == id && s.Id == stepId);
 
-    /// <summary>Removes a step (not the Source step); the later steps move up.</summary>
     public async Task RemoveDataTransformationStepAsync(int id, int stepId)
     {
         var transformation = await LoadAsync(id);
@@ -246,11 +226,10 @@ public partial class TransformationService
         await _db.SaveChangesAsync();
     }
 
-    /// <summary>The built-in step types a user can add, each with its command's settings; no custom step definitions exist.</summary>
-    public Task<List<TransformationStepDefinition>> GetTransformationStepDefinitions() => Task.FromResult(StepTypes
+    /// <summary>Only the built-in types: no custom step definitions exist.</summary>
+    public Task<Dictionary<StepType, List<string>>> GetTransformationStepDefinitions() => Task.FromResult(StepTypes
         .Where(p => p.Value is not (StepType.Source or StepType.SimpleReport or StepType.Custom))
-        .Select(p => new TransformationStepDefinition { StepType = p.Value, Name = p.Value.ToString(), Parameters = p.Key.GetProperties().Select(x => x.Name).ToList() })
-        .ToList());
+        .ToDictionary(p => p.Value, p => p.Key.GetProperties().Select(x => x.Name).ToList()));
 
     public Task ModifySourceStepAsync(int id, ModifySourceTransformationStepCommand command) => SaveStepAsync(id, command);
 
@@ -268,9 +247,7 @@ public partial class TransformationService
     public Task ModifyFilterRowsStepAsync(int id, ModifyFilterRowsStepCommand command) => SaveStepAsync(id, command);
     public Task<int> AddComputedColumnStepAsync(int id, AddComputedColumnStep command) => SaveStepAsync(id, command);
     public Task ModifyComputedColumnStepAsync(int id, ModifyComputedColumnStep command) => SaveStepAsync(id, command);
-    [Obsolete("The SimpleReport step is stored but cannot run.")]
     public Task<int> AddSimpleReportStepAsync(int id, AddSimpleReportStepCommand command) => SaveStepAsync(id, command);
-    [Obsolete("The SimpleReport step is stored but cannot run.")]
     public Task ModifySimpleReportStepAsync(int id, ModifySimpleReportStepCommand command) => SaveStepAsync(id, command);
     public Task<int> AddExtractColumnStepAsync(int id, AddExtractColumnsStep command) => SaveStepAsync(id, command);
     public Task ModifyExtractColumnStepAsync(int id, ModifyExtractColumnsStep command) => SaveStepAsync(id, command);
@@ -281,8 +258,8 @@ public partial class TransformationService
     public Task<int> AddRawSqlStepAsync(int id, AddRawSqlStepCommand command) => SaveStepAsync(id, command);
     public Task ModifyRawSqlStepAsync(int id, ModifyRawSqlStepCommand command) => SaveStepAsync(id, command);
 
-    /// <summary>Adds the step last (an Add command) or changes its settings (a Modify command: its StepId; the Source step),
-    /// after composing the steps up to it and preparing their SELECT. A SimpleReport step, which cannot run, is checked for its report only.</summary>
+    /// <summary>Adds the step last (Add command) or changes its settings (Modify command, Source), after composing the steps up to
+    /// it and preparing their SELECT; a SimpleReport step cannot run and is checked for its report only.</summary>
     private async Task<int> SaveStepAsync(int id, object command)
     {
         var transformation = await LoadAsync(id);
@@ -297,7 +274,7 @@ public partial class TransformationService
         if (type == StepType.SimpleReport)
             await ContainerAsync(((AddSimpleReportStepCommand)command).ReportId);
         else
-            await PrepareAsync((await ComposeStepsAsync(id, transformation.Steps.Where(s => s != step && s.Order < step.Order).OrderBy(s => s.Order).Append(step).ToList(), new())).Sql);
+            await PrepareAsync($"SELECT * FROM ({(await ComposeStepsAsync(id, transformation.Steps.Where(s => s != step && s.Order < step.Order).OrderBy(s => s.Order).Append(step).ToList(), new())).Sql}) LIMIT 0");
         if (stepId == null)
             transformation.Steps.Add(step);
         await _db.SaveChangesAsync();

@@ -63,15 +63,12 @@ public partial class TransformationService
         return new() { Succeeded = true, DataTable = new() { Columns = composed.Columns.Select(c => c.Name).ToList(), Rows = await RowsAsync(composed.Sql, rowCountLimit) } };
     }
 
-    public async Task<DataTableDefinition> GetDataTableDefinitionForTransformationStepAsync(int id, int? stepId) =>
-        new() { Columns = (await ComposeAsync(id, stepId)).Columns };
+    public async Task<DataTableDefinition> GetDataTableDefinitionForTransformationStepAsync(int id, int? stepId) => new() { Columns = (await ComposeAsync(id, stepId)).Columns };
 
-    public async Task<DataTableDefinition> GetDataTableDefintionBeforeTransformationStepAsync(int id, int stepId) =>
-        new() { Columns = (await ComposeAsync(id, stepId, true)).Columns };
+    public async Task<DataTableDefinition> GetDataTableDefintionBeforeTransformationStepAsync(int id, int stepId) => new() { Columns = (await ComposeAsync(id, stepId, true)).Columns };
 
-    public async Task<DataTableDefinition> BuildDataTableDefinitionForDataSource(int id, DataTransformationDataSourceType dataSourceType,
-        int? dataContainerId, int? dataSourceTransformationId) =>
-        new() { Columns = (await SourceAsync(new StepDataSource { DataSourceType = dataSourceType, DataContainerId = dataContainerId, TransformationId = dataSourceTransformationId }, new() { id })).Columns };
+    public async Task<DataTableDefinition> BuildDataTableDefinitionForDataSource(int id, DataTransformationDataSourceType dataSourceType, int? dataContainerId, int? dataSourceTransformationId) =>
+        new() { Columns = (await SourceAsync(new() { DataSourceType = dataSourceType, DataContainerId = dataContainerId, TransformationId = dataSourceTransformationId }, new() { id })).Columns };
 
     /// <summary>The distinct values after the step (before it with getPreviousStep) of the column displayed as prefix + name.</summary>
     public async Task<List<object>> GetFilterListForTransformationColumn(int id, int stepId, string columnDisplayedName, string columnPrefix, bool getPreviousStep)
@@ -79,22 +76,20 @@ public partial class TransformationService
         var composed = await ComposeAsync(id, stepId, getPreviousStep);
         var name = columnPrefix + columnDisplayedName;
         var column = composed.Columns.FirstOrDefault(c => string.Equals(c.DisplayedName, name, StringComparison.OrdinalIgnoreCase)) ?? Find(composed.Columns, name);
-        var rows = await _sourceDataService.QueryAsync($"SELECT DISTINCT t.{Q(column.Name)} AS [Value] FROM ({composed.Sql}) AS t ORDER BY 1");
-        return rows.Select(r => r["Value"]).ToList();
+        return (await _sourceDataService.QueryAsync($"SELECT DISTINCT t.{Q(column.Name)} AS [Value] FROM ({composed.Sql}) AS t ORDER BY 1")).Select(r => r["Value"]).ToList();
     }
 
     public Task<ExpressionValidationResult> ValidateFilterRowsExpressionAsync(ValidateFilterRowsExpression command) =>
         CheckAsync(command.TransformationId, command.StepId, input => $"SELECT t.* FROM ({input}) AS t WHERE ({Statement(command.Expression, "The expression")})");
 
     public Task<ExpressionValidationResult> ValidateComputedColumnExpressionAsync(ValidateComputedColumnExpression command) =>
-        CheckAsync(command.TransformationId, command.StepId, input => $"SELECT ({Statement(command.Expression, "The expression")}) AS [Value] FROM ({input}) AS t");
+        CheckAsync(command.TransformationId, command.StepId, input => $"SELECT ({Statement(command.Expression, "The expression")}) FROM ({input}) AS t");
 
     public async Task<DataTableDefinition> GetTableColumnsFromRawSqlSelectResultAsync(string sql) => new() { Columns = await RawColumnsAsync(Statement(sql, "The SQL")) };
 
-    public async Task<TableMergeMigrationResult> ConvertMergeAndExtractColumnsStepsToTableMergeStepsByUserAsync(int id) =>
-        await ConvertAsync(await LoadAsync(id), true);
+    public async Task<TableMergeMigrationResult> ConvertMergeAndExtractColumnsStepsToTableMergeStepsByUserAsync(int id) => await ConvertAsync(await LoadAsync(id), true);
 
-    /// <summary>The conversion for every transformation, without storing it.</summary>
+    /// <summary>The conversion of every transformation, not stored.</summary>
     public async Task<List<TableMergeMigrationResult>> GetTableMergeMigrationResultAsync()
     {
         var results = new List<TableMergeMigrationResult>();
@@ -103,7 +98,7 @@ public partial class TransformationService
         return results;
     }
 
-    /// <summary>Runs every transformation that has a TableMerge step; answers those that fail.</summary>
+    /// <summary>Runs every transformation with a TableMerge step; answers those that fail.</summary>
     public async Task<List<TableMergeMigrationResult>> ValidateTableMergeTransformationsAsync()
     {
         var failed = new List<TableMergeMigrationResult>();
@@ -121,8 +116,8 @@ public partial class TransformationService
         return failed;
     }
 
-    /// <summary>Each Merge directly followed by an ExtractColumns step of the same prefix becomes one TableMerge step taking the
-    /// extracted columns under their own names; it counts only when both give the same rows, and is stored when save.</summary>
+    /// <summary>Each Merge followed by an ExtractColumns step of its prefix becomes one TableMerge step taking the extracted
+    /// columns under their own names; only when both give the same rows, and stored when save.</summary>
     private async Task<TableMergeMigrationResult> ConvertAsync(DataTransformation transformation, bool save)
     {
         var result = new TableMergeMigrationResult { TransformationId = transformation.Id, TransformationName = transformation.Name };
@@ -130,19 +125,15 @@ public partial class TransformationService
         var converted = new List<TransformationStep>();
         for (var i = 0; i < steps.Count; i++)
         {
-            var step = steps[i];
-            var copy = new TransformationStep { Id = step.Id, TransformationId = step.TransformationId, Order = converted.Count, StepType = step.StepType, Settings = step.Settings };
-            if (step.StepType == StepType.Merge && i + 1 < steps.Count && steps[i + 1].StepType == StepType.ExtractColumns)
+            var copy = new TransformationStep { Id = steps[i].Id, Order = converted.Count, StepType = steps[i].StepType, Settings = steps[i].Settings };
+            if (copy.StepType == StepType.Merge && i + 1 < steps.Count && steps[i + 1].StepType == StepType.ExtractColumns
+                && Read<AddTableMergeStepCommand>(steps[i]) is var merge && Read<AddExtractColumnsStep>(steps[i + 1]) is var extract
+                && string.Equals(merge.ColumnPrefix, extract.ColumnPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                var merge = Read<AddTableMergeStepCommand>(step);
-                var extract = Read<AddExtractColumnsStep>(steps[i + 1]);
-                if (string.Equals(merge.ColumnPrefix, extract.ColumnPrefix, StringComparison.OrdinalIgnoreCase))
-                {
-                    (merge.ColumnPrefix, merge.Columns) = (null, extract.Columns);
-                    (copy.StepType, copy.Settings) = (StepType.TableMerge, JsonConvert.SerializeObject(merge));
-                    result.ConvertedStepCount++;
-                    i++;
-                }
+                (merge.ColumnPrefix, merge.Columns, copy.StepType) = (null, extract.Columns, StepType.TableMerge);
+                copy.Settings = JsonConvert.SerializeObject(merge);
+                result.ConvertedStepCount++;
+                i++;
             }
             converted.Add(copy);
         }
@@ -150,20 +141,17 @@ public partial class TransformationService
         {
             if (result.ConvertedStepCount > 0)
             {
-                var before = await RowsAsync((await ComposeStepsAsync(transformation.Id, steps, new())).Sql);
-                var after = await RowsAsync((await ComposeStepsAsync(transformation.Id, converted, new())).Sql);
-                if (!before.Select(JsonConvert.SerializeObject).Order().SequenceEqual(after.Select(JsonConvert.SerializeObject).Order()))
+                var before = (await RowsAsync((await ComposeStepsAsync(transformation.Id, steps, new())).Sql)).Select(JsonConvert.SerializeObject).Order();
+                var after = (await RowsAsync((await ComposeStepsAsync(transformation.Id, converted, new())).Sql)).Select(JsonConvert.SerializeObject).Order();
+                if (!before.SequenceEqual(after))
                     throw Invalid("The TableMerge steps would give other rows than the Merge and ExtractColumns steps; nothing was changed.");
                 if (save)
                 {
                     foreach (var step in steps)
-                    {
-                        var copy = converted.FirstOrDefault(c => c.Id == step.Id);
-                        if (copy == null)
-                            _db.TransformationSteps.Remove(step);
-                        else
+                        if (converted.FirstOrDefault(c => c.Id == step.Id) is { } copy)
                             (step.Order, step.StepType, step.Settings) = (copy.Order, copy.StepType, copy.Settings);
-                    }
+                        else
+                            _db.TransformationSteps.Remove(step);
                     await _db.SaveChangesAsync();
                 }
             }
@@ -176,30 +164,26 @@ public partial class TransformationService
         return result;
     }
 
+    /// <summary>Prepares the SELECT made around the input of the step (of the whole transformation when stepId is null).</summary>
     private async Task<ExpressionValidationResult> CheckAsync(int id, int? stepId, Func<string, string> sql)
     {
         try
         {
-            var input = await ComposeAsync(id, stepId, stepId != null);
-            await _sourceDataService.QueryAsync(sql(input.Sql) + " LIMIT 0");
-            return new ExpressionValidationResult { IsValid = true };
+            await _sourceDataService.QueryAsync(sql((await ComposeAsync(id, stepId, stepId != null)).Sql) + " LIMIT 0");
+            return new() { IsValid = true };
         }
         catch (Exception ex) when (ex is SqliteException or TransformationValidationException)
         {
-            return new ExpressionValidationResult { ErrorMessage = ex.Message };
+            return new() { ErrorMessage = ex.Message };
         }
     }
 
-    /// <summary>The transformation's steps up to and including the step (before it when before; all when stepId is null).</summary>
+    /// <summary>The steps up to and including the step (before it when before; all when stepId is null), composed.</summary>
     private async Task<Composed> ComposeAsync(int id, int? stepId = null, bool before = false)
     {
         var steps = (await LoadAsync(id)).Steps.OrderBy(s => s.Order).ToList();
-        if (stepId != null)
-        {
-            var index = steps.FindIndex(s => s.Id == stepId);
-            steps = index < 0 ? throw Invalid($"Transformation {id} has no step {stepId}.") : steps.Take(before ? index : index + 1).ToList();
-        }
-        return await ComposeStepsAsync(id, steps, new());
+        var index = stepId == null ? steps.Count - 1 : steps.FindIndex(s => s.Id == stepId);
+        return index < 0 ? throw Invalid($"Transformation {id} has no step {stepId}.") : await ComposeStepsAsync(id, steps.Take(before ? index : index + 1).ToList(), new());
     }
 
     /// <summary>Each step wraps the SELECT before it; path holds the transformations being composed, to refuse cycles.</summary>
@@ -217,89 +201,62 @@ public partial class TransformationService
     private async Task<Composed> ApplyAsync(Composed input, TransformationStep step, HashSet<int> path)
     {
         var from = $" FROM ({input.Sql}) AS t";
+        var all = Sel(input.Columns);
         switch (step.StepType)
         {
             case StepType.Source:
                 return await SourceAsync(Read<StepDataSource>(step), path);
             case StepType.SelectColumns:
-            {
-                var selected = Read<AddSelectColumnsStepCommand>(step).Columns.Select(c => (From: Find(input.Columns, c.Name), To: string.IsNullOrWhiteSpace(c.NewName) ? null : c.NewName.Trim())).ToList();
-                return Result(selected.Select(c => $"t.{Q(c.From.Name)} AS {Q(c.To ?? c.From.Name)}"), from,
-                    selected.Select(c => c.To == null ? c.From : Column(c.To, c.From.Type)));
-            }
+                var selected = Read<AddSelectColumnsStepCommand>(step).Columns.Select(c => (From: Find(input.Columns, c.Name), To: c.NewName?.Trim())).ToList();
+                return Result(selected.Select(c => $"t.{Q(c.From.Name)} AS {Q(c.To is null or "" ? c.From.Name : c.To)}"), from,
+                    selected.Select(c => c.To is null or "" ? c.From : Column(c.To, c.From.Type)));
             case StepType.GroupBy:
-            {
                 var groupBy = Read<AddGroupByStepCommand>(step);
                 var keys = groupBy.KeyColumns.Select(k => Find(input.Columns, k)).ToList();
-                var aggregates = groupBy.Aggregates.Select(a =>
-                {
-                    var column = Find(input.Columns, a.Column);
-                    var type = a.Function switch { AggregateFunction.Count => DataContainerDataType.Int, AggregateFunction.Avg => DataContainerDataType.Float, _ => column.Type };
-                    var result = Column(string.IsNullOrWhiteSpace(a.NewName) ? a.Function + column.Name : a.NewName.Trim(), type);
-                    return (Sql: $"{a.Function.ToString().ToUpperInvariant()}(t.{Q(column.Name)}) AS {Q(result.Name)}", Column: result);
-                }).ToList();
-                return Result(Sel(keys).Concat(aggregates.Select(a => a.Sql)),
-                    from + (keys.Count > 0 ? " GROUP BY " + string.Join(", ", keys.Select(k => "t." + Q(k.Name))) : ""), keys.Concat(aggregates.Select(a => a.Column)));
-            }
-            case StepType.Merge:
-            case StepType.TableMerge:
-            {
+                var aggregates = groupBy.Aggregates.Select(a => (Of: Find(input.Columns, a.Column), a.Function, Name: string.IsNullOrWhiteSpace(a.NewName) ? a.Function + a.Column : a.NewName.Trim())).ToList();
+                return Result(Sel(keys).Concat(aggregates.Select(a => $"{a.Function.ToString().ToUpperInvariant()}(t.{Q(a.Of.Name)}) AS {Q(a.Name)}")),
+                    from + (keys.Count > 0 ? " GROUP BY " + string.Join(", ", keys.Select(k => "t." + Q(k.Name))) : ""),
+                    keys.Concat(aggregates.Select(a => Column(a.Name, a.Function switch { AggregateFunction.Count => DataContainerDataType.Int, AggregateFunction.Avg => DataContainerDataType.Float, _ => a.Of.Type }))));
+            case StepType.Merge or StepType.TableMerge:
                 var merge = Read<AddTableMergeStepCommand>(step);
                 var second = await SourceAsync(merge, path);
                 if (merge.JoinColumns.Count == 0 || step.StepType == StepType.TableMerge && merge.Columns.Count == 0)
                     throw Invalid($"The {step.StepType} step needs join columns{(step.StepType == StepType.Merge ? "" : " and the columns to take over")}.");
-                var on = string.Join(" AND ", merge.JoinColumns.Select(j =>
-                    $"t.{Q(Find(input.Columns, j.LeftColumn).Name)} = s.{Q(Find(second.Columns, j.RightColumn, "the second source").Name)}"));
                 var taken = step.StepType == StepType.Merge ? second.Columns : merge.Columns.Select(c => Find(second.Columns, c, "the second source")).ToList();
-                var join = merge.JoinType switch { JoinType.Left => "LEFT JOIN", JoinType.Right => "RIGHT JOIN", JoinType.Full => "FULL OUTER JOIN", _ => "INNER JOIN" };
-                return Result(Sel(input.Columns).Concat(taken.Select(c => $"s.{Q(c.Name)} AS {Q(merge.ColumnPrefix + c.Name)}")), $"{from} {join} ({second.Sql}) AS s ON {on}",
+                var on = merge.JoinColumns.Select(j => $"t.{Q(Find(input.Columns, j.LeftColumn).Name)} = s.{Q(Find(second.Columns, j.RightColumn, "the second source").Name)}");
+                var join = merge.JoinType switch { JoinType.Left => "LEFT", JoinType.Right => "RIGHT", JoinType.Full => "FULL", _ => "INNER" };
+                return Result(all.Concat(taken.Select(c => $"s.{Q(c.Name)} AS {Q(merge.ColumnPrefix + c.Name)}")), $"{from} {join} JOIN ({second.Sql}) AS s ON {string.Join(" AND ", on)}",
                     input.Columns.Concat(taken.Select(c => Column(merge.ColumnPrefix + c.Name, c.Type, merge.ColumnPrefix + c.DisplayedName))));
-            }
             case StepType.Union:
-            {
-                var second = await SourceAsync(Read<AddUnionStepCommand>(step), path);
-                var names = input.Columns.Select(c => Find(second.Columns, c.Name, "the second source"));
-                return Result(Sel(input.Columns), $"{from} UNION ALL SELECT {string.Join(", ", Sel(names, "s"))} FROM ({second.Sql}) AS s", input.Columns);
-            }
+                var other = await SourceAsync(Read<AddUnionStepCommand>(step), path);
+                var same = input.Columns.Select(c => Find(other.Columns, c.Name, "the second source"));
+                return Result(all, $"{from} UNION ALL SELECT {string.Join(", ", Sel(same, "s"))} FROM ({other.Sql}) AS s", input.Columns);
             case StepType.FilterRows:
-                return Result(Sel(input.Columns), $"{from} WHERE ({Statement(Read<AddFilterRowsStepCommand>(step).Expression, "The expression")})", input.Columns);
+                return Result(all, $"{from} WHERE ({Statement(Read<AddFilterRowsStepCommand>(step).Expression, "The expression")})", input.Columns);
             case StepType.ComputedColumn:
-            {
                 var computed = Read<AddComputedColumnStep>(step);
-                var name = RequireName(computed.Name);
-                return Result(Sel(input.Columns).Append($"({Statement(computed.Expression, "The expression")}) AS {Q(name)}"), from,
-                    input.Columns.Append(Column(name, computed.Type)));
-            }
+                return Result(all.Append($"({Statement(computed.Expression, "The expression")}) AS {Q(RequireName(computed.Name))}"), from, input.Columns.Append(Column(computed.Name.Trim(), computed.Type)));
             case StepType.ExtractColumns:
-            {
                 var extract = Read<AddExtractColumnsStep>(step);
                 if (string.IsNullOrEmpty(extract.ColumnPrefix) || extract.Columns.Count == 0)
                     throw Invalid("The ExtractColumns step needs a column prefix and the columns to take out.");
                 var kept = input.Columns.Where(c => !c.Name.StartsWith(extract.ColumnPrefix, StringComparison.OrdinalIgnoreCase)).ToList();
-                var taken = extract.Columns.Select(c => (From: Find(input.Columns, extract.ColumnPrefix + c), To: c)).ToList();
-                return Result(Sel(kept).Concat(taken.Select(c => $"t.{Q(c.From.Name)} AS {Q(c.To)}")), from, kept.Concat(taken.Select(c => Column(c.To, c.From.Type))));
-            }
+                var extracted = extract.Columns.Select(c => (From: Find(input.Columns, extract.ColumnPrefix + c), To: c)).ToList();
+                return Result(Sel(kept).Concat(extracted.Select(c => $"t.{Q(c.From.Name)} AS {Q(c.To)}")), from, kept.Concat(extracted.Select(c => Column(c.To, c.From.Type))));
             case StepType.StoreToDataContainer:
-            {
                 var store = Read<AddStoreToDataContainerStepCommand>(step);
-                var target = await ContainerAsync(store.TargetDataContainerId);
+                var target = ContainerColumns(await ContainerAsync(store.TargetDataContainerId));
                 if (store.ColumnMappings.Count == 0)
                     throw Invalid("The StoreToDataContainer step maps no columns.");
-                foreach (var mapping in store.ColumnMappings)
-                    (_, _) = (Find(input.Columns, mapping.SourceColumn), Find(ContainerColumns(target), mapping.TargetColumn, $"data container '{target.Name}'"));
+                store.ColumnMappings.ForEach(m => (_, _) = (Find(input.Columns, m.SourceColumn), Find(target, m.TargetColumn, "the target data container")));
                 return input;
-            }
-            case StepType.Custom:
-                throw Invalid($"Step definition '{Read<AddCustomStepCommand>(step).StepDefinitionName}' does not exist.");
             case StepType.RawSql:
-            {
                 var sql = Statement(Read<AddRawSqlStepCommand>(step).Sql, "The SQL");
                 return new Composed(sql, await RawColumnsAsync(sql));
-            }
-            case StepType.SimpleReport:
-                throw Invalid("The SimpleReport step is obsolete and cannot run; remove it from the transformation.");
+            case StepType.Custom:
+                throw Invalid($"Step definition '{Read<AddCustomStepCommand>(step).StepDefinitionName}' does not exist.");
             default:
-                throw Invalid($"Unknown step type {step.StepType}.");
+                throw Invalid("The SimpleReport step is obsolete and cannot run; remove it from the transformation.");
         }
     }
 
@@ -325,25 +282,19 @@ public partial class TransformationService
     private static List<DataTableColumnDefinition> ContainerColumns(SourceDataDefinition container) => container.Columns.OrderBy(c => c.Order).ThenBy(c => c.Id)
         .Select(c => new DataTableColumnDefinition { Id = c.Id, Name = c.DbColumnName, DisplayedName = c.DisplayedName, Type = c.Type }).ToList();
 
-    /// <summary>The SELECT's columns from one row (all null when it has none); types from the values where they tell.</summary>
+    /// <summary>The SELECT's columns, read from one row (all null when it has none); types where the values tell.</summary>
     private async Task<List<DataTableColumnDefinition>> RawColumnsAsync(string sql)
     {
-        try
-        {
-            var row = (await _sourceDataService.QueryAsync($"SELECT r.* FROM (SELECT 1) AS d LEFT JOIN (SELECT * FROM ({sql}) LIMIT 1) AS r ON 1 = 1"))[0];
-            return row.Select(p => Column(p.Key, p.Value switch { long => DataContainerDataType.Int, double => DataContainerDataType.Float, _ => DataContainerDataType.String })).ToList();
-        }
-        catch (SqliteException ex)
-        {
-            throw Invalid(ex.Message);
-        }
+        var row = (await PrepareAsync($"SELECT r.* FROM (SELECT 1) AS d LEFT JOIN (SELECT * FROM ({sql}) LIMIT 1) AS r ON 1 = 1"))[0];
+        return row.Select(p => Column(p.Key, p.Value switch { long => DataContainerDataType.Int, double => DataContainerDataType.Float, _ => DataContainerDataType.String })).ToList();
     }
 
-    private async Task PrepareAsync(string sql)
+    /// <summary>Runs the SQL; SQLite's error becomes a TransformationValidationException.</summary>
+    private async Task<List<IDictionary<string, object>>> PrepareAsync(string sql)
     {
         try
         {
-            await _sourceDataService.QueryAsync($"SELECT * FROM ({sql}) LIMIT 0");
+            return await _sourceDataService.QueryAsync(sql);
         }
         catch (SqliteException ex)
         {
@@ -354,13 +305,11 @@ public partial class TransformationService
     private Task<List<IDictionary<string, object>>> RowsAsync(string sql, int? limit = null) =>
         _sourceDataService.QueryAsync($"SELECT * FROM ({sql}) LIMIT @limit", new Dictionary<string, object> { ["limit"] = limit ?? -1 });
 
-    /// <summary>SQL written by the user as one statement (a trailing ';' dropped), ending in a line break so a trailing comment stays inside.</summary>
+    /// <summary>The user's SQL as one statement (a trailing ';' dropped), ending in a line break that ends a trailing comment.</summary>
     private static string Statement(string sql, string what)
     {
         var text = sql?.Trim().TrimEnd(';').Trim();
-        if (string.IsNullOrEmpty(text))
-            throw Invalid($"{what} is empty.");
-        return text.Contains(';') ? throw Invalid($"{what} must be one statement, without ';'.") : text + "\n";
+        return string.IsNullOrEmpty(text) ? throw Invalid($"{what} is empty.") : text.Contains(';') ? throw Invalid($"{what} must be one statement, without ';'.") : text + "\n";
     }
 
     private static Composed Result(IEnumerable<string> select, string rest, IEnumerable<DataTableColumnDefinition> columns)
@@ -369,17 +318,15 @@ public partial class TransformationService
         var twice = list.GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
         if (list.Count == 0 || twice != null)
             throw Invalid(twice == null ? "The step leaves no columns." : $"Column '{twice.Key}' would appear twice; rename it or give a column prefix.");
-        return new Composed($"SELECT {string.Join(", ", select)}{rest}", list);
+        return new($"SELECT {string.Join(", ", select)}{rest}", list);
     }
 
     private static DataTableColumnDefinition Find(List<DataTableColumnDefinition> columns, string name, string where = "the step's input") =>
         columns.FirstOrDefault(c => string.Equals(c.Name, name?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? throw Invalid($"Column '{name}' does not exist in {where}.");
 
-    private static DataTableColumnDefinition Column(string name, DataContainerDataType type, string displayedName = null) =>
-        new() { Name = name, DisplayedName = displayedName ?? name, Type = type };
+    private static DataTableColumnDefinition Column(string name, DataContainerDataType type, string displayedName = null) => new() { Name = name, DisplayedName = displayedName ?? name, Type = type };
 
-    private static IEnumerable<string> Sel(IEnumerable<DataTableColumnDefinition> columns, string alias = "t") =>
-        columns.Select(c => $"{alias}.{Q(c.Name)} AS {Q(c.Name)}");
+    private static IEnumerable<string> Sel(IEnumerable<DataTableColumnDefinition> columns, string alias = "t") => columns.Select(c => $"{alias}.{Q(c.Name)} AS {Q(c.Name)}");
 
     private static string Q(string name) => SourceDataService.Quote(name);
 
