@@ -102,19 +102,9 @@ public partial class TransformationService
     public Task<bool> GetTransformationExistsExceptThisAsync(string transformationName, int id) =>
         _db.Transformations.AnyAsync(t => t.Name.ToLower() == transformationName.Trim().ToLower() && t.Id != id);
 
-    public async Task<int> AddTransformationAsync(AddTransformationCommand command)
-    {
-        var transformation = new DataTransformation
-        {
-            Name = RequireName(command.Name),
-            Order = (await _db.Transformations.MaxAsync(t => (int?)t.Order) ?? -1) + 1,
-            Steps = { new TransformationStep { StepType = StepType.Source, Settings = "{}" } }
-        };
-        await PlaceInGroupAsync(transformation, command.GroupId);
-        _db.Transformations.Add(transformation);
-        await _db.SaveChangesAsync();
-        return transformation.Id;
-    }
+    /// <summary>A new transformation with a Source step that names no source yet.</summary>
+    public Task<int> AddTransformationAsync(AddTransformationCommand command) =>
+        CreateAsync(new() { Name = RequireName(command.Name), Steps = { new() { StepType = StepType.Source, Settings = "{}" } } }, command.GroupId);
 
     public async Task ModifyDataTransformationNameAsync(ModifyTransformationNameCommand command)
     {
@@ -151,17 +141,22 @@ public partial class TransformationService
     public async Task<int> CloneTransformationAsync(CloneTransformationCommand command)
     {
         var original = await LoadAsync(command.TransformationId);
-        var copy = new DataTransformation
+        return await CreateAsync(new()
         {
             Name = RequireName(command.Name),
             BackgroundColor = original.BackgroundColor,
-            Order = await _db.Transformations.MaxAsync(t => t.Order) + 1,
             Steps = original.Steps.Select(s => new TransformationStep { Order = s.Order, StepType = s.StepType, Settings = s.Settings }).ToList()
-        };
-        await PlaceInGroupAsync(copy, original.GroupId);
-        _db.Transformations.Add(copy);
+        }, original.GroupId);
+    }
+
+    /// <summary>Stores the transformation last, and last in the group.</summary>
+    private async Task<int> CreateAsync(DataTransformation transformation, int? groupId)
+    {
+        transformation.Order = (await _db.Transformations.MaxAsync(t => (int?)t.Order) ?? -1) + 1;
+        await PlaceInGroupAsync(transformation, groupId);
+        _db.Transformations.Add(transformation);
         await _db.SaveChangesAsync();
-        return copy.Id;
+        return transformation.Id;
     }
 
     public Task<List<TransformationGroup>> GetAllDataTransformationGroupsAsync() =>
