@@ -210,7 +210,7 @@ public class SourceDataService : ISourceDataService
             DataContainerDataType.Int => Convert.ToInt64(value, invariant),
             DataContainerDataType.Float => Convert.ToDouble(value, invariant),
             DataContainerDataType.Decimal => Convert.ToDouble(Convert.ToDecimal(value, invariant)),
-            DataContainerDataType.Bool => value is string s ? (bool.Parse(s) ? 1L : 0L) : Convert.ToBoolean(value, invariant) ? 1L : 0L,
+            DataContainerDataType.Bool => value is string s ? (s == "1" || s != "0" && bool.Parse(s) ? 1L : 0L) : Convert.ToBoolean(value, invariant) ? 1L : 0L,
             DataContainerDataType.Date => (value is DateTime d ? d : DateTime.Parse(Convert.ToString(value, invariant), invariant)).ToString("yyyy-MM-dd"),
             DataContainerDataType.DateTime => (value is DateTime dt ? dt : DateTime.Parse(Convert.ToString(value, invariant), invariant)).ToString("yyyy-MM-ddTHH:mm:ss"),
             _ => Convert.ToString(value, invariant)
