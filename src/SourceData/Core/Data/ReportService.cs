@@ -4,7 +4,6 @@ using ElnoVel.SourceData.Data.Keys;
 using ElnoVel.SourceData.Definition;
 using ElnoVel.SourceData.Import;
 using ElnoVel.SourceData.Specialty;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using static ElnoVel.SourceData.Data.SourceDataService;
@@ -84,7 +83,7 @@ public partial class ReportService : IInternalReportService
             selects.Add(sourceColumn == null ? (IsExpression(item.Expression) ? $"({item.Expression})" : throw new ReportValidationException(ExpressionError)) : Quote(sourceColumn.DisplayedName));
         }
         var select = $"SELECT {string.Join(", ", selects)} FROM ({SourceSelect(source)})";
-        if (await PrepareErrorAsync(select) is { } error)
+        if (await _sourceDataService.GetSqlErrorAsync(select) is { } error)
             throw new ReportValidationException(error);
         var (report, result) = await CreateReportAsync(command.ReportName, command.SpecialtyId ?? source.SpecialtyId, columns, command.SortingColumns, source.Id);
         foreach (var target in new[] { report, result })
@@ -155,7 +154,7 @@ public partial class ReportService : IInternalReportService
     public async Task<ExpressionValidationResult> ValidateSimpleReportComputedColumnExpressionAsync(SimpleReportValidateComputedColumnExpressionCommand command)
     {
         var source = await _definitionService.GetSourceDataDefinitionAsync(command.SourceDataContainerDefinitionId, UserFilter);
-        var error = IsExpression(command.Expression) ? await PrepareErrorAsync($"SELECT ({command.Expression}) FROM ({SourceSelect(source)})") : ExpressionError;
+        var error = IsExpression(command.Expression) ? await _sourceDataService.GetSqlErrorAsync($"SELECT ({command.Expression}) FROM ({SourceSelect(source)})") : ExpressionError;
         return new ExpressionValidationResult { IsValid = error == null, ErrorMessage = error };
     }
 
@@ -294,19 +293,6 @@ public partial class ReportService : IInternalReportService
     /// <summary>The source's columns named by their displayed names, as expressions see them.</summary>
     private static string SourceSelect(SourceDataDefinition source) =>
         $"SELECT {string.Join(", ", source.Columns.Select(c => $"{Quote(c.DbColumnName)} AS {Quote(c.DisplayedName)}"))} FROM {Quote(source.DbTableName)}";
-
-    private async Task<string> PrepareErrorAsync(string sql)
-    {
-        try
-        {
-            await _sourceDataService.QueryAsync(sql + " LIMIT 0");
-            return null;
-        }
-        catch (SqliteException e)
-        {
-            return e.Message;
-        }
-    }
 
     private static SimpleReportSettingsDto Settings(SourceDataDefinition report) =>
         JsonConvert.DeserializeObject<DataContainerCommonSettingsDto>(report.CommonSettings ?? "{}")?.SimpleReport

@@ -4,6 +4,7 @@ using ElnoVel.SourceData.Specialty;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
+using SQLitePCL;
 using System.Data.Common;
 using System.Globalization;
 
@@ -29,6 +30,7 @@ public interface ISourceDataService
     Task<List<IDictionary<string, object>>> GetHistoryAsync(SourceDataDefinition definition);
     Task<List<IDictionary<string, object>>> QueryAsync(string sql, IDictionary<string, object> parameters = null);
     Task<int> ExecuteAsync(string sql, IDictionary<string, object> parameters = null);
+    Task<string> GetSqlErrorAsync(string sql);
 }
 
 /// <summary>All SQL on the containers' row tables. Names come only from definitions; values are parameters.</summary>
@@ -175,12 +177,27 @@ public class SourceDataService : ISourceDataService
         return await command.ExecuteNonQueryAsync();
     }
 
-    private async Task<DbCommand> CreateCommandAsync(string sql, IDictionary<string, object> parameters)
+    /// <summary>Prepares the SQL without running it: null when it is one valid statement, else SQLite's error text.</summary>
+    public async Task<string> GetSqlErrorAsync(string sql)
+    {
+        var connection = (SqliteConnection)await OpenConnectionAsync();
+        var result = raw.sqlite3_prepare_v2(connection.Handle, sql, out var statement, out string tail);
+        using (statement)
+            return result != raw.SQLITE_OK ? raw.sqlite3_errmsg(connection.Handle).utf8_to_string()
+                : string.IsNullOrWhiteSpace(tail) ? null : "The SQL must be one statement";
+    }
+
+    private async Task<DbConnection> OpenConnectionAsync()
     {
         var connection = _db.Database.GetDbConnection();
         if (connection.State != System.Data.ConnectionState.Open)
             await connection.OpenAsync();
-        var command = connection.CreateCommand();
+        return connection;
+    }
+
+    private async Task<DbCommand> CreateCommandAsync(string sql, IDictionary<string, object> parameters)
+    {
+        var command = (await OpenConnectionAsync()).CreateCommand();
         command.CommandText = sql;
         foreach (var (name, value) in parameters ?? new Dictionary<string, object>())
             command.Parameters.Add(new SqliteParameter("@" + name, value ?? DBNull.Value));

@@ -3,9 +3,7 @@ using AppFrm.Core.User;
 using ElnoVel.SourceData.Abstractions.Contract;
 using ElnoVel.SourceData.Data;
 using ElnoVel.SourceData.Definition;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using SQLitePCL;
 
 namespace ElnoVel.SourceData.Specialty;
 
@@ -15,14 +13,16 @@ public class SpecialtyService : ISpecialtyService, ISpecialtyService2
     private readonly ICurrentUserProvider _currentUserProvider;
     private readonly CoreDbContextFactory _coreDbContextFactory;
     private readonly ISourceDataDefinitionService _definitionService;
+    private readonly ISourceDataService _sourceDataService;
 
     public SpecialtyService(SourceDataDbContext db, ICurrentUserProvider currentUserProvider, CoreDbContextFactory coreDbContextFactory,
-        ISourceDataDefinitionService definitionService)
+        ISourceDataDefinitionService definitionService, ISourceDataService sourceDataService)
     {
         _db = db;
         _currentUserProvider = currentUserProvider;
         _coreDbContextFactory = coreDbContextFactory;
         _definitionService = definitionService;
+        _sourceDataService = sourceDataService;
     }
 
     public async Task<List<SpecialtyListItemDto>> GetSpecialtyListAsync(bool sortBySpecialtyName)
@@ -197,19 +197,8 @@ public class SpecialtyService : ISpecialtyService, ISpecialtyService2
         var masterData = await GetMasterDataAsync(masterDataId);
         if (string.IsNullOrWhiteSpace(command?.Expression))
             return new ExpressionValidationResult { IsValid = false, ErrorMessage = "The expression is empty" };
-        var connection = (SqliteConnection)_db.Database.GetDbConnection();
-        if (connection.State != System.Data.ConnectionState.Open)
-            await connection.OpenAsync();
-        var sql = $"SELECT * FROM {SourceDataService.Quote(masterData.DbTableName)} WHERE ({command.Expression})";
-        var result = raw.sqlite3_prepare_v2(connection.Handle, sql, out sqlite3_stmt statement, out string tail);
-        using (statement)
-        {
-            if (result != raw.SQLITE_OK)
-                return new ExpressionValidationResult { IsValid = false, ErrorMessage = raw.sqlite3_errmsg(connection.Handle).utf8_to_string() };
-            if (!string.IsNullOrWhiteSpace(tail))
-                return new ExpressionValidationResult { IsValid = false, ErrorMessage = "The expression must be a single condition" };
-            return new ExpressionValidationResult { IsValid = true };
-        }
+        var error = await _sourceDataService.GetSqlErrorAsync($"SELECT * FROM {SourceDataService.Quote(masterData.DbTableName)} WHERE ({command.Expression})");
+        return new ExpressionValidationResult { IsValid = error == null, ErrorMessage = error };
     }
 
     public async Task<bool> IsSpecialtyUserAsync(int? dataContainerId = null, bool includeColumnSpecialties = true)

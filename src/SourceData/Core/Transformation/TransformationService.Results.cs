@@ -169,10 +169,10 @@ public partial class TransformationService
     {
         try
         {
-            await _sourceDataService.QueryAsync(sql((await ComposeAsync(id, stepId, stepId != null)).Sql) + " LIMIT 0");
-            return new() { IsValid = true };
+            var error = await _sourceDataService.GetSqlErrorAsync(sql((await ComposeAsync(id, stepId, stepId != null)).Sql));
+            return new() { IsValid = error == null, ErrorMessage = error };
         }
-        catch (Exception ex) when (ex is SqliteException or TransformationValidationException)
+        catch (TransformationValidationException ex)
         {
             return new() { ErrorMessage = ex.Message };
         }
