@@ -24,6 +24,8 @@ using (var scope = app.Services.CreateScope())
 await ApplicationMigrationRunner.RunAsync<ApplicationDataMigration>(app.Services);
 
 app.UseAuthentication();
+// Signed in before routing: the OData model is built while the endpoint is matched, by the caller's specialties.
+app.UseRouting();
 app.UseAuthorization();
 app.MapControllers();
 app.Run();

@@ -87,10 +87,24 @@ public class SettingsTests : IClassFixture<AppFactory>
     [Fact]
     public async Task OData_metadata_and_disabled_controller()
     {
-        var id = await _app.CreateContainerAsync(AppFactory.SampleDefinition("OD", DataContainerType.DataContainer));
+        SpecialtyListItemDto specialty = new() { Name = "OdSp" };
+        using (var scope = _app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<SourceDataDbContext>();
+            db.Specialties.Add(specialty);
+            await db.SaveChangesAsync();
+            db.SpecialtyUsers.Add(new() { SpecialtyId = specialty.Id, UserName = "referent" });
+            await db.SaveChangesAsync();
+        }
+        var definition = AppFactory.SampleDefinition("OD", DataContainerType.DataContainer);
+        definition.Columns.Add(new() { DbColumnName = "Secret", SpecialtyId = specialty.Id, Order = 2 });
+        var id = await _app.CreateContainerAsync(definition);
         var odata = $"/api/DataContainer/Data/{id}/odata/";
         var metadata = await _app.As(null).GetStringAsync(odata + "$metadata");
         Assert.Contains("<Key><PropertyRef Name=\"Name\" /></Key>", metadata);
+        // the model follows the caller's specialties
+        Assert.Equal((false, true, false), (metadata.Contains("Secret"), (await _app.As("referent").GetStringAsync(odata + "$metadata")).Contains("Secret"),
+            (await _app.As("user").GetStringAsync(odata + "$metadata")).Contains("Secret")));
         Assert.Contains("<EntitySet Name=\"OD\" EntityType=\"ns.OD\" />", metadata);
         var response = await _app.As("admin").GetAsync(odata + "OD");
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
@@ -119,7 +133,7 @@ public class SettingsTests : IClassFixture<AppFactory>
             var type = new EdmEntityTypeReference((await source.GetEdmModel()).EntityContainer.EntitySets().Single().EntityType(), false);
             var rows = await source.Get(type, new(new EdmCollectionTypeReference(new EdmCollectionType(type))));
             // admin holds claim "read" for unit C1 only
-            Assert.Equal(company ? ["c1"] : new object[] { null, null }, rows.Select(r => r.TryGetPropertyValue("Name", out var v) ? v : "unset"));
+            Assert.Equal(company ? ["c1"] : ["c1", "c2"], rows.Select(r => r.TryGetPropertyValue("Name", out var v) ? v : "unset"));
         }
     }
 

@@ -121,12 +121,12 @@ public class DataContainerDataSource : IDataSource
 
                     if (hasAnyClaim)
                     {
-                        // A null company value (or no company column) becomes the empty string, so
-                        // the permission check is still asked rather than the row being skipped.
-                        var rowCompanyId = (companyColumn is null ? null : pa[companyColumn.DbColumnName].Value)?.ToString() ?? "";
+                        // A null company value becomes the empty string, so the permission check is
+                        // still asked rather than the row being skipped; with no company column it is not asked.
+                        var rowCompanyId = companyColumn is null ? null : pa[companyColumn.DbColumnName].Value?.ToString() ?? "";
 
                         // The result of the authentication filtering
-                        var hasAccess = await _organigramClaimService.HasUserPermissionToSzervezetiEgyseg(
+                        var hasAccess = rowCompanyId is null || await _organigramClaimService.HasUserPermissionToSzervezetiEgyseg(
                             rowCompanyId,
                             claimNames,
                             userName
