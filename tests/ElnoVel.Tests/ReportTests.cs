@@ -59,8 +59,8 @@ public class ReportTests : IClassFixture<AppFactory>
     private static SpecialtyUser Owner => new() { SpecialtyId = 1, UserName = "owner", Role = SpecialtyUserRole.Owner };
     private static SpecialtyUser Referent => new() { SpecialtyId = 2, UserName = "referent", Role = SpecialtyUserRole.Referent };
 
-    private async Task<JArray> Rows(int id, string tab, string filters = null, string loadOptions = "{}") =>
-        (JArray)(await Read(await _admin.GetAsync($"{B}Data/{id}/{tab}?loadOptions={Uri.EscapeDataString(loadOptions ?? "")}&modificationFilters={Uri.EscapeDataString(filters ?? "{}")}")))["Rows"];
+    private async Task<JArray> Rows(int id, string tab, string filters = null, string loadOptions = "{}", HttpClient client = null) =>
+        (JArray)(await Read(await (client ?? _admin).GetAsync($"{B}Data/{id}/{tab}?loadOptions={Uri.EscapeDataString(loadOptions ?? "")}&modificationFilters={Uri.EscapeDataString(filters ?? "{}")}")))["Rows"];
 
     private static string Names(JArray rows) => string.Join(",", rows.Select(r => r["Name"] + (r["ModificationType"]?.Type == JTokenType.Integer ? ":" + r["ModificationType"] : "")));
 
@@ -118,6 +118,13 @@ public class ReportTests : IClassFixture<AppFactory>
         Assert.Equal("d:1", Names(await Rows(id, "Modifications", "{\"Add\":true}")));
         Assert.Equal("b:3,d:1", Names(await Rows(id, "Modifications", "{\"Add\":true,\"Remove\":true}")));
         Assert.Equal(3, (int)await Read(await _admin.GetAsync($"{B}Data/{id}/Count?tabType=Initials")));
+
+        // the default sort column Amount is hidden from the owner: rows are still sorted by it, a filter on it is refused
+        await SetUsersAsync(Owner);
+        var sorted = await CreateReportAsync();
+        var rows = await Rows(sorted, "Initials", client: _app.As("owner"));
+        Assert.Equal(("c,b,a", null), (Names(rows), rows[0]["Amount"]));
+        Assert.Equal(Code.InternalServerError, await S(_app.As("owner").GetAsync($"{B}Data/{sorted}/Initials?loadOptions={Uri.EscapeDataString("{\"Filter\":[\"Amount\",\">\",1]}")}")));
     }
 
     [Fact]

@@ -30,8 +30,9 @@ public class SpecialtyTests
         var admin = app.As("admin");
         var id = await Add(admin, "Zeta");
         await Add(admin, "Alpha");
-        Assert.Equal(["Zeta", "Alpha"], (await Get(admin, "")).Select(s => (string)s["Name"]));
-        Assert.Equal(["Alpha", "Zeta"], (await Get(admin, "?sortBySpecialtyName=true")).Select(s => (string)s["Name"]));
+        await Add(admin, "beta");
+        Assert.Equal(["Zeta", "Alpha", "beta"], (await Get(admin, "")).Select(s => (string)s["Name"]));
+        Assert.Equal(["Alpha", "beta", "Zeta"], (await Get(admin, "?sortBySpecialtyName=true")).Select(s => (string)s["Name"]));
         Assert.Equal(HttpStatusCode.Forbidden, (await app.As("user").GetAsync(Url)).StatusCode);
         await SetUsers(admin, id, ("user", Referent));
         Assert.Equal(HttpStatusCode.OK, (await app.As("user").GetAsync(Url)).StatusCode);
@@ -45,6 +46,9 @@ public class SpecialtyTests
         var id = await Add(admin, "Finance");
         Assert.True((bool)await Get(admin, "/Exists/finance"));
         Assert.False((bool)await Get(admin, $"/Exists/Finance/{id}"));
+        await Add(admin, "ÁFA");
+        Assert.True((bool)await Get(admin, "/Exists/áfa"));
+        Assert.False((await admin.PostAsJsonAsync(Url, new { Name = "áFA" })).IsSuccessStatusCode);
     }
 
     [Fact]

@@ -52,12 +52,15 @@ public class SourceDataService : ISourceDataService
         DataSourceLoadOptionsBase loadOptions = null, string predicate = null, bool includeModificationType = false)
     {
         var definition = await _definitionService.GetSourceDataDefinitionAsync(sourceDataId, specialtyFilterContext);
+        // Rows may be sorted by any of the container's columns (a report's default sort column can be
+        // one the user does not see); filters take only the columns the user sees.
+        var sortable = specialtyFilterContext.FilterByUserSpecialties ? await _definitionService.GetSourceDataDefinitionAsync(sourceDataId, SpecialtyFilterContext.NoFilter()) : definition;
         var parameters = new Dictionary<string, object>();
         var columns = definition.Columns.Select(c => Quote(c.DbColumnName)).Prepend(Quote(IdColumn)).ToList();
         if (includeModificationType && definition.DataContainerType == DataContainerType.Report)
             columns.Add(Quote(ModificationTypeColumn));
         var sql = $"SELECT {string.Join(", ", columns)} FROM {Quote(definition.DbTableName)}"
-            + Where(definition, loadOptions, predicate, parameters) + OrderBy(definition, loadOptions) + Limit(loadOptions, parameters);
+            + Where(definition, loadOptions, predicate, parameters) + OrderBy(sortable, loadOptions) + Limit(loadOptions, parameters);
         var rows = await QueryAsync(sql, parameters);
         foreach (var row in rows)
             foreach (var column in definition.Columns)

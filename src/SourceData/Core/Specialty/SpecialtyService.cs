@@ -28,16 +28,19 @@ public class SpecialtyService : ISpecialtyService, ISpecialtyService2
     public async Task<List<SpecialtyListItemDto>> GetSpecialtyListAsync(bool sortBySpecialtyName)
     {
         var specialties = _db.Specialties.AsNoTracking();
-        return await (sortBySpecialtyName ? specialties.OrderBy(s => s.Name) : specialties.OrderBy(s => s.Order).ThenBy(s => s.Name)).ToListAsync();
+        // The name sort is made here, as SQLite orders by the name's bytes.
+        return sortBySpecialtyName ? (await specialties.ToListAsync()).OrderBy(s => s.Name, StringComparer.InvariantCultureIgnoreCase).ToList()
+            : await specialties.OrderBy(s => s.Order).ThenBy(s => s.Name).ToListAsync();
     }
 
     public Task<bool> SpecialtyExistsAsync(string specialtyName) => SpecialtyExistsExceptThisAsync(specialtyName, 0);
 
-    /// <summary>Names compare trimmed and case-insensitively.</summary>
-    public Task<bool> SpecialtyExistsExceptThisAsync(string specialtyName, int specialtyId)
+    /// <summary>Names compare trimmed and case-insensitively for every letter (here, as SQLite's lower() folds ASCII only).</summary>
+    public async Task<bool> SpecialtyExistsExceptThisAsync(string specialtyName, int specialtyId)
     {
-        var name = (specialtyName ?? "").Trim().ToLower();
-        return _db.Specialties.AnyAsync(s => s.Id != specialtyId && s.Name.ToLower() == name);
+        var name = (specialtyName ?? "").Trim();
+        return (await _db.Specialties.Where(s => s.Id != specialtyId).Select(s => s.Name).ToListAsync())
+            .Any(n => string.Equals(n, name, StringComparison.InvariantCultureIgnoreCase));
     }
 
     public async Task<int> AddSpecialtyAsync(SpecialtyListItemDto command)
