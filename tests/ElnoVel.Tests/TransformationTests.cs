@@ -83,6 +83,16 @@ public class TransformationTests : IDisposable
     }
 
     [Fact]
+    public async Task CustomStepRunsAsTheStepDefinitionItNames()
+    {
+        var t = await New("Custom", a);
+        var step = await Step(t, "Custom", new { StepDefinitionName = "FilterRows", Parameters = new { Expression = "Amount >= 2" } });
+        Assert.Equal("b|2,c|3", await Rows(t));
+        await Call(Put, $"{t}/Step/Custom", new { StepId = step, StepDefinitionName = "FilterRows", Parameters = new { Expression = "Amount >= 3" } });
+        Assert.Equal("c|3", await Rows(t));
+    }
+
+    [Fact]
     public async Task StepsAreValidatedKeptInOrderAndTheSourceStaysFirst()
     {
         var t = await New("T");
@@ -98,6 +108,8 @@ public class TransformationTests : IDisposable
             ("FilterRows", new { Expression = "Nope > 1" }, "no such column: Nope"),
             ("Union", new { DataSourceType = 1, TransformationId = t }, "reads its own result"),
             ("Custom", new { StepDefinitionName = "X" }, "definition 'X' does not"),
+            ("Custom", new { StepDefinitionName = "SelectColumns", Parameters = new { Columns = "[{\"Name\":\"Amount\"}]" } }, "Column 'Amount' does not exist"),
+            ("Custom", new { StepDefinitionName = "SelectColumns", Parameters = new { Columns = "Amount" } }, "'SelectColumns' are not valid"),
             ("StoreToDataContainer", new { TargetDataContainerId = a, ColumnMappings = new[] { new { SourceColumn = "N", TargetColumn = "Nope" } } }, "'Nope' does not exist")
         })
             Assert.Contains(error, (string)await Call(Post, $"{t}/Step/{type}", body, HttpStatusCode.BadRequest));

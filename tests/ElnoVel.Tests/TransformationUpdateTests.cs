@@ -91,7 +91,7 @@ public class TransformationUpdateTests
     public async Task MasterDataUpdate_RefillsContainerAndLogs()
     {
         using var app = new AppFactory();
-        var (_, target, _, _) = await SetUpAsync(app, DataContainerType.MasterData);
+        var (source, target, _, _) = await SetUpAsync(app, DataContainerType.MasterData);
         var admin = app.As("admin");
 
         var response = await admin.PostAsJsonAsync(Api + "MasterDataContainer/Update", new { MasterDataContainerId = target });
@@ -101,6 +101,12 @@ public class TransformationUpdateTests
         Assert.Equal((int)TransformationUpdateStatus.Succeeded, (int)status["Status"]);
         Assert.Equal(["a:1", "b:2"], await RowsAsync(app, target));
         Assert.Equal(2, (int)(await GetAsync(admin, $"{Api}MasterDataContainerUpdateLogs/{target}")).Single()["RowCount"]);
+
+        // a container that is not master data is refused and keeps its rows
+        await admin.PostAsJsonAsync(Api + "MasterDataContainer/Update", new { MasterDataContainerId = source });
+        var refused = await WaitAsync(admin, $"{Api}MasterDataContainerUpdateStatus/{source}");
+        Assert.Equal(((int)TransformationUpdateStatus.Failed, "a:1,b:2"), ((int)refused["Status"], string.Join(",", await RowsAsync(app, source))));
+        Assert.Contains("not a master-data", (string)refused["Message"]);
     }
 
     [Fact]

@@ -88,6 +88,11 @@ public partial class TransformationService
         [typeof(AddRawSqlStepCommand)] = StepType.RawSql
     };
 
+    /// <summary>The step types a user can add, each with the names of its settings; a Custom step names one of them.</summary>
+    private static readonly Dictionary<StepType, List<string>> StepDefinitions = StepTypes
+        .Where(p => p.Value is not (StepType.Source or StepType.SimpleReport or StepType.Custom))
+        .ToDictionary(p => p.Value, p => p.Key.GetProperties().Select(x => x.Name).ToList());
+
     public Task<List<DataTransformation>> GetAllTransformationAsync() => WithSteps.OrderBy(t => t.Order).ThenBy(t => t.Id).ToListAsync();
 
     /// <summary>Without steps, by name.</summary>
@@ -221,10 +226,7 @@ public partial class TransformationService
         await _db.SaveChangesAsync();
     }
 
-    /// <summary>Only the built-in types: no custom step definitions exist.</summary>
-    public Task<Dictionary<StepType, List<string>>> GetTransformationStepDefinitions() => Task.FromResult(StepTypes
-        .Where(p => p.Value is not (StepType.Source or StepType.SimpleReport or StepType.Custom))
-        .ToDictionary(p => p.Value, p => p.Key.GetProperties().Select(x => x.Name).ToList()));
+    public Task<Dictionary<StepType, List<string>>> GetTransformationStepDefinitions() => Task.FromResult(StepDefinitions);
 
     public Task ModifySourceStepAsync(int id, ModifySourceTransformationStepCommand command) => SaveStepAsync(id, command);
 

@@ -18,6 +18,7 @@ using ElnoVel.SourceData.Transformation.Steps.Union;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using StepType = ElnoVel.SourceData.Transformation.DTOs.TransformationStepType;
 
 namespace ElnoVel.SourceData.Transformation;
@@ -254,7 +255,19 @@ public partial class TransformationService
                 var sql = Statement(Read<AddRawSqlStepCommand>(step).Sql, "The SQL");
                 return new Composed(sql, await RawColumnsAsync(sql));
             case StepType.Custom:
-                throw Invalid($"Step definition '{Read<AddCustomStepCommand>(step).StepDefinitionName}' does not exist.");
+                // Runs as the step of the definition it names, its parameters (text, or JSON for a list) being that step's settings.
+                var custom = Read<AddCustomStepCommand>(step);
+                var defined = StepDefinitions.Keys.Where(k => k.ToString() == custom.StepDefinitionName).Cast<StepType?>().FirstOrDefault()
+                    ?? throw Invalid($"Step definition '{custom.StepDefinitionName}' does not exist.");
+                try
+                {
+                    var settings = new JObject(custom.Parameters.Select(p => new JProperty(p.Key, p.Value?.Trim() is ['[' or '{', ..] json ? JToken.Parse(json) : p.Value)));
+                    return await ApplyAsync(input, new() { StepType = defined, Settings = settings.ToString(Formatting.None) }, path);
+                }
+                catch (JsonException ex)
+                {
+                    throw Invalid($"The settings of step definition '{custom.StepDefinitionName}' are not valid: {ex.Message}");
+                }
             default:
                 throw Invalid("The SimpleReport step is obsolete and cannot run; remove it from the transformation.");
         }

@@ -104,6 +104,8 @@ public class TransformationUpdateWorker : BackgroundService
         var rows = services.GetRequiredService<ISourceDataService>();
         var definitions = services.GetRequiredService<ISourceDataDefinitionService>();
         var target = await definitions.GetSourceDataDefinitionAsync(update.TargetDataContainerId, SpecialtyFilterContext.NoFilter());
+        if (update.Kind == TransformationUpdateKind.MasterData && target.DataContainerType != DataContainerType.MasterData)
+            throw new InvalidOperationException($"Data container {target.Id} is not a master-data container");
         await rows.DeleteRowsAsync(target);
         if (update.Kind == TransformationUpdateKind.SimpleReport)
         {
