@@ -61,7 +61,7 @@ public class CleansingTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Cleansings_are_kept_per_container_with_the_operation()
+    public async Task CleansingsAreKeptPerContainerWithTheOperation()
     {
         var plain = await ContainerAsync("cl_plain", false);
         var containerId = await ContainerAsync("cl_crud");
@@ -93,7 +93,7 @@ public class CleansingTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Run_records_failing_rows_with_each_rules_proposal_and_errors_page()
+    public async Task RunRecordsFailingRowsWithEachRulesProposalAndErrorsPage()
     {
         var id = await RunAsync("cl_run");
         var executions = await GetAsync(_admin, $"DataCleansingExecutions/{id}");
@@ -105,10 +105,12 @@ public class CleansingTests : IClassFixture<AppFactory>
         Assert.Equal(new[] { "-3:0,3", "-7:0,7" }, errors.Select(e => e["OriginalValue"] + ":" + string.Join(",", e["Proposals"].Select(p => p["Value"]))));
         var page = await GetAsync(_admin, $"DataCleansingErrors/{id}?loadOptions=" + Uri.EscapeDataString("{\"Sort\":[{\"Selector\":\"RowId\",\"Desc\":true}],\"Take\":1}"));
         Assert.Equal("-7", (string)Assert.Single(page)["OriginalValue"]);
+        foreach (var filter in new[] { "[\"OriginalValue\",\"=\",\"-7\"]", $"[[\"RowId\",\"=\",{page[0]["RowId"]}],\"or\",[\"!\",[\"RowId\",\">\",0]]]" })
+            Assert.Equal("-7", (string)Assert.Single(await GetAsync(_admin, $"DataCleansingErrors/{id}?loadOptions=" + Uri.EscapeDataString($"{{\"Filter\":{filter}}}")))["OriginalValue"]);
     }
 
     [Fact]
-    public async Task Choosing_a_rule_writes_its_proposal_and_clearing_restores_the_original()
+    public async Task ChoosingARuleWritesItsProposalAndClearingRestoresTheOriginal()
     {
         var id = await RunAsync("cl_choice");
         var error = (await GetAsync(_admin, $"DataCleansingErrors/{id}"))[0];
@@ -128,7 +130,7 @@ public class CleansingTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Saved_views_belong_to_their_user()
+    public async Task SavedViewsBelongToTheirUser()
     {
         var user = _app.As("user");
         (await _admin.PostAsJsonAsync(Api + "SavedView", new { ViewType = 0, DataContainerId = 7, Name = "Mine", State = "{}" })).EnsureSuccessStatusCode();

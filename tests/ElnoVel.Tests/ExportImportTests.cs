@@ -45,7 +45,7 @@ public class ExportImportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Results_export_as_normal_history_and_tree_list()
+    public async Task ResultsExportAsNormalHistoryAndTreeList()
     {
         var (report, result) = await CreateReportAsync("ei_results");
         using (var scope = _app.Services.CreateScope())
@@ -64,7 +64,7 @@ public class ExportImportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Initials_and_modifications_export()
+    public async Task InitialsAndModificationsExport()
     {
         var (report, _) = await CreateReportAsync("ei_tabs");
         var initials = await SheetAsync(await _app.As(null).GetAsync(await LinkAsync($"{report}/Normal/Initials")));
@@ -77,7 +77,7 @@ public class ExportImportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Download_checks_token_operation_and_container()
+    public async Task DownloadChecksTokenOperationAndContainer()
     {
         var (report, _) = await CreateReportAsync("ei_checks");
         var (other, _) = await CreateReportAsync("ei_checks2", export: false);
@@ -102,7 +102,7 @@ public class ExportImportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Upload_and_import_into_report_keep_invalid_rows()
+    public async Task UploadAndImportIntoReportKeepInvalidRows()
     {
         using var workbook = new XLWorkbook();
         var sheet = workbook.AddWorksheet("S");

@@ -65,7 +65,7 @@ public class ReportTests : IClassFixture<AppFactory>
     private static string Names(JArray rows) => string.Join(",", rows.Select(r => r["Name"] + (r["ModificationType"]?.Type == JTokenType.Integer ? ":" + r["ModificationType"] : "")));
 
     [Fact]
-    public async Task Create_CopiesSourceRowsWithComputedColumn_AndNeedsAdminOrSpecialtyRole()
+    public async Task CreateCopiesSourceRowsWithComputedColumnAndNeedsAdminOrSpecialtyRole()
     {
         var id = await CreateReportAsync();
         var rows = await Rows(id, "Initials");
@@ -92,7 +92,7 @@ public class ReportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Definition_ResultsAndSpecialtyColumns_AndExpressionValidation()
+    public async Task DefinitionResultsAndSpecialtyColumnsAndExpressionValidation()
     {
         var id = await CreateReportAsync();
         Assert.Equal("R - Results", (string)(await Read(await _admin.GetAsync($"{B}Definition/{id}/Results")))["Name"]);
@@ -106,7 +106,7 @@ public class ReportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Data_TabPredicates_DefaultSorting_AndCount()
+    public async Task DataTabPredicatesDefaultSortingAndCount()
     {
         var id = await CreateReportAsync(new object[0]);
         Assert.Equal("a,b,c", Names(await Rows(id, "Initials")));
@@ -128,7 +128,7 @@ public class ReportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task RowEdits_FollowModificationRules()
+    public async Task RowEditsFollowModificationRules()
     {
         var id = await CreateReportAsync();
         Assert.Equal(Code.BadRequest, await S(_admin.PutAsync($"{B}Data/{id}", Json(new { Id = 1, Amount = 5 }))));
@@ -154,7 +154,7 @@ public class ReportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task ModificationStatus_ForcedEndNeedsPermission()
+    public async Task ModificationStatusForcedEndNeedsPermission()
     {
         var id = await CreateReportAsync();
         await SetUsersAsync(Owner);
@@ -167,7 +167,7 @@ public class ReportTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Attribute_AdminOwnerReferentOnDefaultOnly_AndReportIdNeeded()
+    public async Task AttributeAdminOwnerReferentOnDefaultOnlyAndReportIdNeeded()
     {
         var id = await CreateReportAsync();
         await SetUsersAsync(Owner, Referent);

@@ -56,7 +56,7 @@ public class SettingsTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Export_download_and_reimport()
+    public async Task ExportDownloadAndReimport()
     {
         await ImportAsync(_app, Defs("Exp"));
         var link = (await _app.As("admin").GetStringAsync(Api + "ExportDataContainerDefinitionsAndRelations/DownloadUrl")).Trim('"');
@@ -77,7 +77,7 @@ public class SettingsTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Export_every_structure()
+    public async Task ExportEveryStructure()
     {
         await _app.CreateContainerAsync(AppFactory.SampleDefinition("Every"));
         var all = JArray.Parse(await _app.As("admin").GetStringAsync(Api + "ExportEveryStructure"));
@@ -85,7 +85,7 @@ public class SettingsTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task OData_metadata_and_disabled_controller()
+    public async Task ODataMetadataAndDisabledController()
     {
         SpecialtyListItemDto specialty = new() { Name = "OdSp" };
         using (var scope = _app.Services.CreateScope())
@@ -118,7 +118,7 @@ public class SettingsTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Data_source_company_filter()
+    public async Task DataSourceCompanyFilter()
     {
         using var scope = _app.Services.CreateScope();
         var provider = SignedIn(scope, "admin").GetRequiredService<IDataSourceProvider>();
@@ -138,7 +138,7 @@ public class SettingsTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task Rows_specialty_filter_and_load_options()
+    public async Task RowsSpecialtyFilterAndLoadOptions()
     {
         using var scope = _app.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<SourceDataDbContext>();

@@ -58,7 +58,7 @@ public class TransformationUpdateTests
     }
 
     [Fact]
-    public async Task TargetTableUpdate_ReplacesTargetRowsKeepsHistoryAndLogs()
+    public async Task TargetTableUpdateReplacesTargetRowsKeepsHistoryAndLogs()
     {
         using var app = new AppFactory();
         var (source, target, transformation, storeStep) = await SetUpAsync(app, DataContainerType.DataContainer);
@@ -88,7 +88,7 @@ public class TransformationUpdateTests
     }
 
     [Fact]
-    public async Task MasterDataUpdate_RefillsContainerAndLogs()
+    public async Task MasterDataUpdateRefillsContainerAndLogs()
     {
         using var app = new AppFactory();
         var (source, target, _, _) = await SetUpAsync(app, DataContainerType.MasterData);
@@ -110,7 +110,7 @@ public class TransformationUpdateTests
     }
 
     [Fact]
-    public async Task SimpleReportUpdate_RebuildsResultFromNewModifiedAndUnchangedRows()
+    public async Task SimpleReportUpdateRebuildsResultFromNewModifiedAndUnchangedRows()
     {
         using var app = new AppFactory();
         var result = await app.CreateContainerAsync(AppFactory.SampleDefinition("Result", DataContainerType.DataContainer), AppFactory.Row("old", 9));
@@ -131,7 +131,7 @@ public class TransformationUpdateTests
     }
 
     [Fact]
-    public async Task CancelOfQueuedUpdate_LeavesTargetUntouched()
+    public async Task CancelOfQueuedUpdateLeavesTargetUntouched()
     {
         using var app = new AppFactory();
         var (_, target, _, _) = await SetUpAsync(app, DataContainerType.DataContainer);

@@ -3,7 +3,9 @@ using ElnoVel.SourceData.Data;
 using ElnoVel.SourceData.DataCleansings.Execution;
 using ElnoVel.SourceData.Definition;
 using ElnoVel.SourceData.Specialty;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
 using static ElnoVel.SourceData.DataCleansings.Execution.DataCleansingRunnerService;
 
 namespace ElnoVel.SourceData.DataCleansings.Configuration;
@@ -27,9 +29,20 @@ public interface IDataCleansingService
     Task ClearSelectedRuleAsResultAsync(long rowId, int ruleId);
 }
 
-public class DataCleansingService(SourceDataDbContext db, ISourceDataDefinitionService definitions, ISourceDataService rows) : IDataCleansingService
+public class DataCleansingService : IDataCleansingService
 {
-    private IQueryable<DataCleansing> Cleansings => db.DataCleansings.Include(c => c.Properties).ThenInclude(p => p.Rules);
+    private readonly SourceDataDbContext _db;
+    private readonly ISourceDataDefinitionService _definitions;
+    private readonly ISourceDataService _rows;
+
+    public DataCleansingService(SourceDataDbContext db, ISourceDataDefinitionService definitions, ISourceDataService rows)
+    {
+        _db = db;
+        _definitions = definitions;
+        _rows = rows;
+    }
+
+    private IQueryable<DataCleansing> Cleansings => _db.DataCleansings.Include(c => c.Properties).ThenInclude(p => p.Rules);
 
     public async Task<DataCleansing> GetDataCleansingAsync(int id) => Found(await Cleansings.AsNoTracking().FirstOrDefaultAsync(c => c.Id == id), id);
 
@@ -38,51 +51,61 @@ public class DataCleansingService(SourceDataDbContext db, ISourceDataDefinitionS
 
     public async Task<int> AddDataCleansingAsync(AddDataCleansingCommand command)
     {
-        if (!await definitions.HasOperation(command.DataContainerId, DataContainerOperation.DataCleansing))
+        if (!await _definitions.HasOperation(command.DataContainerId, DataContainerOperation.DataCleansing))
             throw new InvalidOperationException($"Data container {command.DataContainerId} lacks the DataCleansing operation");
         var cleansing = new DataCleansing { DataContainerId = command.DataContainerId, Name = command.Name };
-        db.DataCleansings.Add(cleansing);
-        await db.SaveChangesAsync();
+        _db.DataCleansings.Add(cleansing);
+        await _db.SaveChangesAsync();
         return cleansing.Id;
     }
 
     public async Task ModifyDataCleansingAsync(ModifyDataCleansingCommand command)
     {
-        Found(await db.DataCleansings.FindAsync(command.Id), command.Id).Name = command.Name;
-        await db.SaveChangesAsync();
+        Found(await _db.DataCleansings.FindAsync(command.Id), command.Id).Name = command.Name;
+        await _db.SaveChangesAsync();
     }
 
-    public Task RemoveDataCleansingAsync(int id) => db.DataCleansings.Where(c => c.Id == id).ExecuteDeleteAsync();
+    public Task RemoveDataCleansingAsync(int id) => _db.DataCleansings.Where(c => c.Id == id).ExecuteDeleteAsync();
 
     public async Task<int> AddDataCleansingPropertyAsync(AddDataCleansingPropertyCommand command)
     {
         var property = new DataCleansingProperty { DataCleansingId = command.DataCleansingId };
-        db.DataCleansingProperties.Add(await SetAsync(property, command));
-        await db.SaveChangesAsync();
+        _db.DataCleansingProperties.Add(await SetAsync(property, command));
+        await _db.SaveChangesAsync();
         return property.Id;
     }
 
     public async Task ModifyDataCleansingPropertyAsync(ModifyDataCleansingPropertyCommand command)
     {
-        var property = Found(await db.DataCleansingProperties.Include(p => p.Rules).FirstOrDefaultAsync(p => p.Id == command.Id), command.Id);
+        var property = Found(await _db.DataCleansingProperties.Include(p => p.Rules).FirstOrDefaultAsync(p => p.Id == command.Id), command.Id);
         await SetAsync(property, command);
-        await db.SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 
     public Task<List<SourceDataDefinition>> GetAllEnabledSourceDataContainerAsync() =>
-        db.SourceDataDefinitions.AsNoTracking().Where(d => d.Operations.Contains(DataContainerOperation.DataCleansing)).OrderBy(d => d.Name).ToListAsync();
+        _db.SourceDataDefinitions.AsNoTracking().Where(d => d.Operations.Contains(DataContainerOperation.DataCleansing)).OrderBy(d => d.Name).ToListAsync();
 
     public Task<List<DataCleansingExecution>> GetDataCleansingExecutionsAsync(int id) =>
-        db.DataCleansingExecutions.AsNoTracking().Where(e => e.DataCleansingId == id).OrderByDescending(e => e.Id).ToListAsync();
+        _db.DataCleansingExecutions.AsNoTracking().Where(e => e.DataCleansingId == id).OrderByDescending(e => e.Id).ToListAsync();
 
     public async Task<DataCleansingExecution> GetDataCleansingExecutionAsync(int executionId) =>
-        Found(await db.DataCleansingExecutions.FindAsync(executionId), executionId);
+        Found(await _db.DataCleansingExecutions.FindAsync(executionId), executionId);
 
-    /// <summary>The errors of the cleansing's latest execution, sorted by the named error properties, skipped and taken.</summary>
+    /// <summary>The errors of the cleansing's latest execution, filtered and sorted by the named error properties, skipped and taken.</summary>
     public async Task<List<DataCleansingError>> GetDataCleansingErrorsAsync(int id, DataSourceLoadOptionsBase loadOptions)
     {
         var executionId = await LatestExecutionIdAsync(id);
-        var query = db.DataCleansingErrors.AsNoTracking().Where(e => e.DataCleansingExecutionId == executionId).OrderBy(e => 0);
+        var errors = _db.DataCleansingErrors.AsQueryable();
+        if (loadOptions.Filter is { Count: > 0 })
+        {
+            // The rows' filter, over the error's fields as columns.
+            var fields = new SourceDataDefinition { Columns = typeof(DataCleansingError).GetProperties().Select(p => new SourceDataColumn { DbColumnName = p.Name }).ToList() };
+            var parameters = new Dictionary<string, object>();
+            var where = SourceDataService.FilterSql(fields, JArray.FromObject(loadOptions.Filter), parameters);
+            errors = _db.DataCleansingErrors.FromSqlRaw("SELECT * FROM [DataCleansingErrors] WHERE " + where,
+                parameters.Select(p => new SqliteParameter("@" + p.Key, p.Value)).ToArray());
+        }
+        var query = errors.AsNoTracking().Where(e => e.DataCleansingExecutionId == executionId).OrderBy(e => 0);
         foreach (var sort in loadOptions.Sort ?? [])
             query = sort.Desc ? query.ThenByDescending(e => EF.Property<object>(e, sort.Selector)) : query.ThenBy(e => EF.Property<object>(e, sort.Selector));
         var page = query.ThenBy(e => e.Id).Skip(loadOptions.Skip);
@@ -99,7 +122,7 @@ public class DataCleansingService(SourceDataDbContext db, ISourceDataDefinitionS
 
     private async Task<DataCleansingProperty> SetAsync(DataCleansingProperty property, AddDataCleansingPropertyCommand command)
     {
-        var cleansing = Found(await db.DataCleansings.FindAsync(property.DataCleansingId), property.DataCleansingId);
+        var cleansing = Found(await _db.DataCleansings.FindAsync(property.DataCleansingId), property.DataCleansingId);
         property.ColumnName = ColumnOf(await DefinitionAsync(cleansing.DataContainerId), command.ColumnName);
         property.Check = command.Check;
         property.Rules = command.Rules.Select(r => new DataCleansingRule { Name = r.Name, Expression = r.Expression }).ToList();
@@ -107,17 +130,17 @@ public class DataCleansingService(SourceDataDbContext db, ISourceDataDefinitionS
     }
 
     private Task<SourceDataDefinition> DefinitionAsync(int dataContainerId) =>
-        definitions.GetSourceDataDefinitionAsync(dataContainerId, SpecialtyFilterContext.NoFilter());
+        _definitions.GetSourceDataDefinitionAsync(dataContainerId, SpecialtyFilterContext.NoFilter());
 
     private Task<int> LatestExecutionIdAsync(int id) =>
-        db.DataCleansingExecutions.Where(e => e.DataCleansingId == id).OrderByDescending(e => e.Id).Select(e => e.Id).FirstOrDefaultAsync();
+        _db.DataCleansingExecutions.Where(e => e.DataCleansingId == id).OrderByDescending(e => e.Id).Select(e => e.Id).FirstOrDefaultAsync();
 
     /// <summary>Acts on the error of the row for the rule's property in the latest execution of the rule's cleansing.</summary>
     private async Task ChooseForRowAsync(long rowId, int ruleId, bool select)
     {
-        var property = Found(await db.DataCleansingProperties.FirstOrDefaultAsync(p => p.Rules.Any(r => r.Id == ruleId)), ruleId);
+        var property = Found(await _db.DataCleansingProperties.FirstOrDefaultAsync(p => p.Rules.Any(r => r.Id == ruleId)), ruleId);
         var executionId = await LatestExecutionIdAsync(property.DataCleansingId);
-        var error = Found(await db.DataCleansingErrors.FirstOrDefaultAsync(e =>
+        var error = Found(await _db.DataCleansingErrors.FirstOrDefaultAsync(e =>
             e.DataCleansingExecutionId == executionId && e.DataCleansingPropertyId == property.Id && e.RowId == rowId), rowId);
         await ChooseAsync(property.DataCleansingId, error.Id, select ? ruleId : null);
     }
@@ -125,12 +148,12 @@ public class DataCleansingService(SourceDataDbContext db, ISourceDataDefinitionS
     /// <summary>Writes the rule's proposal into the row, or with no rule the original value, and records the choice.</summary>
     private async Task ChooseAsync(int id, int errorId, int? ruleId)
     {
-        var error = Found(await db.DataCleansingErrors.FirstOrDefaultAsync(e =>
-            e.Id == errorId && db.DataCleansingExecutions.Any(x => x.Id == e.DataCleansingExecutionId && x.DataCleansingId == id)), errorId);
+        var error = Found(await _db.DataCleansingErrors.FirstOrDefaultAsync(e =>
+            e.Id == errorId && _db.DataCleansingExecutions.Any(x => x.Id == e.DataCleansingExecutionId && x.DataCleansingId == id)), errorId);
         var value = ruleId == null ? error.OriginalValue : Found(error.Proposals.FirstOrDefault(p => p.RuleId == ruleId), ruleId).Value;
-        var cleansing = Found(await db.DataCleansings.FindAsync(id), id);
-        await rows.UpdateRowAsync(await DefinitionAsync(cleansing.DataContainerId), error.RowId, new Dictionary<string, object> { [error.ColumnName] = value });
+        var cleansing = Found(await _db.DataCleansings.FindAsync(id), id);
+        await _rows.UpdateRowAsync(await DefinitionAsync(cleansing.DataContainerId), error.RowId, new Dictionary<string, object> { [error.ColumnName] = value });
         error.SelectedRuleId = ruleId;
-        await db.SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 }

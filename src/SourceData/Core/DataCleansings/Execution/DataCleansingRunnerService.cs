@@ -61,25 +61,35 @@ public interface IDataCleansingRunnerService
     Task CleanDataAsync(int id, CleansingRunnerMode mode);
 }
 
-public class DataCleansingRunnerService(SourceDataDbContext db, ISourceDataDefinitionService definitions, ISourceDataService rows)
-    : IDataCleansingRunnerService
+public class DataCleansingRunnerService : IDataCleansingRunnerService
 {
+    private readonly SourceDataDbContext _db;
+    private readonly ISourceDataDefinitionService _definitions;
+    private readonly ISourceDataService _rows;
+
+    public DataCleansingRunnerService(SourceDataDbContext db, ISourceDataDefinitionService definitions, ISourceDataService rows)
+    {
+        _db = db;
+        _definitions = definitions;
+        _rows = rows;
+    }
+
     /// <summary>Records an execution and, for each row and property whose check fails, an error with each rule's proposal.</summary>
     public async Task CleanDataAsync(int id, CleansingRunnerMode mode)
     {
-        var cleansing = Found(await db.DataCleansings.AsNoTracking().Include(c => c.Properties).ThenInclude(p => p.Rules).FirstOrDefaultAsync(c => c.Id == id), id);
-        var definition = await definitions.GetSourceDataDefinitionAsync(cleansing.DataContainerId, SpecialtyFilterContext.NoFilter());
+        var cleansing = Found(await _db.DataCleansings.AsNoTracking().Include(c => c.Properties).ThenInclude(p => p.Rules).FirstOrDefaultAsync(c => c.Id == id), id);
+        var definition = await _definitions.GetSourceDataDefinitionAsync(cleansing.DataContainerId, SpecialtyFilterContext.NoFilter());
         var execution = new DataCleansingExecution { DataCleansingId = id, Mode = mode, StartedAt = DateTime.UtcNow };
-        db.DataCleansingExecutions.Add(execution);
-        await db.SaveChangesAsync();
+        _db.DataCleansingExecutions.Add(execution);
+        await _db.SaveChangesAsync();
         foreach (var property in cleansing.Properties.OrderBy(p => p.Id))
         {
             var column = ColumnOf(definition, property.ColumnName);
             var rules = property.Rules.OrderBy(r => r.Id).ToList();
             var proposals = string.Concat(rules.Select((r, i) => $", ({r.Expression}) AS [_rule{i}]"));
-            var failing = await rows.QueryAsync($"SELECT [Id], {Quote(column)} AS [_value]{proposals} " +
+            var failing = await _rows.QueryAsync($"SELECT [Id], {Quote(column)} AS [_value]{proposals} " +
                 $"FROM {Quote(definition.DbTableName)} WHERE NOT ({property.Check})");
-            db.DataCleansingErrors.AddRange(failing.Select(row => new DataCleansingError
+            _db.DataCleansingErrors.AddRange(failing.Select(row => new DataCleansingError
             {
                 DataCleansingExecutionId = execution.Id, DataCleansingPropertyId = property.Id, ColumnName = column,
                 RowId = Convert.ToInt64(row["Id"]), OriginalValue = Text(row["_value"]),
@@ -88,7 +98,7 @@ public class DataCleansingRunnerService(SourceDataDbContext db, ISourceDataDefin
             execution.ErrorCount += failing.Count;
         }
         execution.FinishedAt = DateTime.UtcNow;
-        await db.SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 
     /// <summary>The definition's spelling of the column; throws for a name the container lacks.</summary>
