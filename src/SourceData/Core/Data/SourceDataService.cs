@@ -54,7 +54,8 @@ public class SourceDataService : ISourceDataService
         var definition = await _definitionService.GetSourceDataDefinitionAsync(sourceDataId, specialtyFilterContext);
         // Rows may be sorted by any of the container's columns (a report's default sort column can be
         // one the user does not see); filters take only the columns the user sees.
-        var sortable = specialtyFilterContext.FilterByUserSpecialties ? await _definitionService.GetSourceDataDefinitionAsync(sourceDataId, SpecialtyFilterContext.NoFilter()) : definition;
+        var sortable = specialtyFilterContext.FilterByUserSpecialties && loadOptions?.Sort is { Length: > 0 }
+            ? await _definitionService.GetSourceDataDefinitionAsync(sourceDataId, SpecialtyFilterContext.NoFilter()) : definition;
         var parameters = new Dictionary<string, object>();
         var columns = definition.Columns.Select(c => Quote(c.DbColumnName)).Prepend(Quote(IdColumn)).ToList();
         if (includeModificationType && definition.DataContainerType == DataContainerType.Report)
