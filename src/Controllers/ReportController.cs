@@ -121,7 +121,7 @@ public class ReportController : ControllerBase
     public async Task<IActionResult> UpdateSimpleReport([FromBody] UpdateSimpleReportCommand command, [FromServices] IAuditLogService auditLogService)
     {
         // This entry is written before the update runs, so it also exists when the update throws.
-        auditLogService.CreateLog(AuditLogEventType.Create("ReportController-GetSimpleReportData"),
+        auditLogService.CreateLog(AuditLogEventType.Create("ReportController-UpdateSimpleReport"),
             $"Report {command.ReportName} ({command.ReportId}) updated, with columns: {string.Join(',', command.Columns.Select(i => i.DisplayedName))}"
         );
 
@@ -289,6 +289,12 @@ public class ReportController : ControllerBase
         if (!await _sourceDataDefinitionService.HasOperation(reportId, DataContainerOperation.ViewData))
         {
             return BadRequest();
+        }
+
+        // As in the listing, the Results tab counts the result container's rows.
+        if (tabType == SimpleReportTabType.Results)
+        {
+            reportId = await GetReportDataContainerId(reportId, tabType);
         }
 
         var authorizationResultAllDataContainersAdmin = await _authorizationService.AuthorizeAsync(User, "Permission:dataContainer.allDataContainers.admin");
@@ -479,7 +485,7 @@ public class ReportController : ControllerBase
         {
             // The tab type is written as its integer value. Model binding turns it back into the
             // enum on the download route.
-            url = $"/api/Report/Data/Report/{(int)simpleReportTabType}/Export/Download/{dataContainerId}/{downloadDataType}/{exportResultFileName}?FDT={token}";
+            url = $"/api/Report/Data/Report/{(int)simpleReportTabType}/Export/Download/{dataContainerId}/{downloadDataType}/{Uri.EscapeDataString(exportResultFileName)}?FDT={token}";
         }
         else
         {

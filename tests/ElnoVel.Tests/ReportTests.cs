@@ -117,7 +117,9 @@ public class ReportTests : IClassFixture<AppFactory>
         Assert.Equal("a,b:3,c", Names(await Rows(id, "Initials")));
         Assert.Equal("d:1", Names(await Rows(id, "Modifications", "{\"Add\":true}")));
         Assert.Equal("b:3,d:1", Names(await Rows(id, "Modifications", "{\"Add\":true,\"Remove\":true}")));
-        Assert.Equal(3, (int)await Read(await _admin.GetAsync($"{B}Data/{id}/Count?tabType=Initials")));
+        // Results count the result container's rows, as they are listed
+        Assert.Equal((3, 3), ((int)await Read(await _admin.GetAsync($"{B}Data/{id}/Count?tabType=Initials")),
+            (int)await Read(await _admin.GetAsync($"{B}Data/{id}/Count?tabType=Results"))));
 
         // the default sort column Amount is hidden from the owner: rows are still sorted by it, a filter on it is refused
         await SetUsersAsync(Owner);
