@@ -52,7 +52,9 @@ public class SettingsTests : IClassFixture<AppFactory>
 
         Assert.Contains("FileIsEmpty", await (await ImportAsync(_app, "")).Content.ReadAsStringAsync());
         Assert.Contains("NotSupportedFileExtension", await (await ImportAsync(_app, "{}", "d.txt")).Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.BadRequest, (await ImportAsync(_app, "{'Definitions':[")).StatusCode);
+        var broken = await ImportAsync(_app, "{'Definitions':[");
+        Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
+        Assert.DoesNotContain("StackTrace", await broken.Content.ReadAsStringAsync());
     }
 
     [Fact]

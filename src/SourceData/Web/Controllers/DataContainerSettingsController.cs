@@ -147,8 +147,8 @@ namespace ElnoVel.SourceData.Web.Controllers
             }
             catch (Exception ex)
             {
-                // Any parse or import failure becomes a 400 carrying the exception object.
-                return BadRequest(ex);
+                // Any parse or import failure becomes a 400 carrying the exception's message.
+                return BadRequest(ex.Message);
             }
 
             return Ok();

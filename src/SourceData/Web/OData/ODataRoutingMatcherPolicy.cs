@@ -87,8 +87,8 @@ namespace ElnoVel.SourceData.Web.OData
 
                     try
                     {
-                        // Translation uses the template segments above; any exception leaves the
-                        // candidate valid but unrouted.
+                        // Translation uses the template segments above; any exception removes the
+                        // candidate, as a path that does not match does.
                         ODataPath path = _translator.Translate(odataMetadata.Template, context);
 
                         if (path != null)
@@ -113,6 +113,7 @@ namespace ElnoVel.SourceData.Web.OData
                     catch
                     {
                         // Need to ignore, the error will be handled by some other endpoints.
+                        candidates.SetValidity(i, false);
                         continue;
                     }
                 }
