@@ -118,8 +118,10 @@ public class ReportController : ControllerBase
     /// </summary>
     [HttpPut("Definition/{reportId}")]
     [AuthorizeReportAdminSpecialtyOwnerSpecialtyReferent(false)]
-    public async Task<IActionResult> UpdateSimpleReport([FromBody] UpdateSimpleReportCommand command, [FromServices] IAuditLogService auditLogService)
+    public async Task<IActionResult> UpdateSimpleReport(int reportId, [FromBody] UpdateSimpleReportCommand command, [FromServices] IAuditLogService auditLogService)
     {
+        // The attribute checked the route's report, so that is the one updated.
+        command.ReportId = reportId;
         // This entry is written before the update runs, so it also exists when the update throws.
         auditLogService.CreateLog(AuditLogEventType.Create("ReportController-UpdateSimpleReport"),
             $"Report {command.ReportName} ({command.ReportId}) updated, with columns: {string.Join(',', command.Columns.Select(i => i.DisplayedName))}"
@@ -131,8 +133,9 @@ public class ReportController : ControllerBase
 
     [HttpPost("Definition/{reportId}/Copy")]
     [AuthorizeReportAdminSpecialtyOwnerSpecialtyReferent(false)]
-    public async Task<IActionResult> CopySimpleReport([FromBody] CopySimpleReportCommand command)
+    public async Task<IActionResult> CopySimpleReport(int reportId, [FromBody] CopySimpleReportCommand command)
     {
+        command.ReportId = reportId;
         var result = await _reportService.CopySimpleReportDefinitionAsync(command);
         return Ok(result).PreventCamelCase();
     }

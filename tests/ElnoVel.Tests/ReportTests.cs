@@ -80,12 +80,14 @@ public class ReportTests : IClassFixture<AppFactory>
     [Fact]
     public async Task UpdateCopyDelete()
     {
-        var id = await CreateReportAsync();
+        var (id, other) = (await CreateReportAsync(), await CreateReportAsync());
         var columns = (JArray)(await Read(await _admin.GetAsync($"{B}Definition/{id}/Initials")))["Columns"];
-        var update = new { ReportId = id, ReportName = "R2", Columns = new[] { new { Id = (int)columns[0]["Id"], DisplayedName = "Person" } } };
+        // the route names the report; a body naming another one changes nothing there
+        var update = new { ReportId = other, ReportName = "R2", Columns = new[] { new { Id = (int)columns[0]["Id"], DisplayedName = "Person" } } };
         Assert.Equal(Code.OK, await S(_admin.PutAsync($"{B}Definition/{id}", Json(update))));
         Assert.Equal("Person", (string)(await Read(await _admin.GetAsync($"{B}Definition/{id}/Results")))["Columns"].Single()["DisplayedName"]);
-        var copy = (int)await Read(await _admin.PostAsync($"{B}Definition/{id}/Copy", Json(new { ReportId = id, ReportName = "C" })));
+        var copy = (int)await Read(await _admin.PostAsync($"{B}Definition/{id}/Copy", Json(new { ReportId = other, ReportName = "C" })));
+        Assert.Equal("Person", (string)(await Read(await _admin.GetAsync($"{B}Definition/{copy}/Initials")))["Columns"].Single()["DisplayedName"]);
         Assert.Equal("a,b,c", Names(await Rows(copy, "Initials")));
         Assert.True((bool)await Read(await _admin.DeleteAsync($"{B}Definition/{copy}")));
         Assert.Equal(Code.OK, await S(_admin.GetAsync($"{B}Definition/{id}/Initials")));
