@@ -17,20 +17,20 @@ namespace ElnoVel.Controllers;
 public class SpecialtyController : ControllerBase
 {
 	private readonly ISpecialtyService _specialtyService;
-	private readonly ISpecialtyService2 _specialtyService2;
+	private readonly ISpecialtyMasterDataService _specialtyMasterDataService;
 	private readonly IAuthorizationService _authorizationService;
 	private readonly IOptions<DataContainerTypeOptions> _dataContainerTypeOptions;
 	private readonly ILogger<SpecialtyController> _logger;
 
 	public SpecialtyController(
 		ISpecialtyService specialtyService,
-		ISpecialtyService2 specialtyService2,
+		ISpecialtyMasterDataService specialtyMasterDataService,
 		IAuthorizationService authorizationService,
 		IOptions<DataContainerTypeOptions> dataContainerTypeOptions,
 		ILogger<SpecialtyController> logger)
 	{
 		_specialtyService = specialtyService;
-		_specialtyService2 = specialtyService2;
+		_specialtyMasterDataService = specialtyMasterDataService;
 		_authorizationService = authorizationService;
 		_dataContainerTypeOptions = dataContainerTypeOptions;
 		_logger = logger;
@@ -167,7 +167,7 @@ public class SpecialtyController : ControllerBase
 		}
 
 		// NoFilter asks for the area's master-data list with no filtering applied.
-		var result = await _specialtyService2.GetSpecialtyMasterDataListAsync(specialtyId, SpecialtyFilterContext.NoFilter());
+		var result = await _specialtyMasterDataService.GetSpecialtyMasterDataListAsync(specialtyId, SpecialtyFilterContext.NoFilter());
 		return Ok(result).PreventCamelCase();
 	}
 	
@@ -293,7 +293,7 @@ public class SpecialtyController : ControllerBase
 		if (userIsSuperAdmin || specialtyId.HasValue && await _specialtyService.IsUserSpecialtyMemberAsync(specialtyId.Value))
 		{
 			// The specialtyId passed on may be null in the super admin case.
-			var result = await _specialtyService2.GetDataTableDefinitionForSpecialtyMasterData(masterDataId, specialtyId);
+			var result = await _specialtyMasterDataService.GetDataTableDefinitionForSpecialtyMasterData(masterDataId, specialtyId);
 			return Ok(result).PreventCamelCase();
 		}
 
@@ -309,7 +309,7 @@ public class SpecialtyController : ControllerBase
 			return InvalidDataContainerTypeResult();
 		}
 
-		var result = await _specialtyService2.ValidateSpecialtyMasterDataFilterExpression(masterDataId, validateSpecialtyMasterDataFilterExpressionCommand);
+		var result = await _specialtyMasterDataService.ValidateSpecialtyMasterDataFilterExpression(masterDataId, validateSpecialtyMasterDataFilterExpressionCommand);
 		return Ok(result).PreventCamelCase();
 	}
 	

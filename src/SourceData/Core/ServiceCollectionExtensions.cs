@@ -28,7 +28,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ITransformationService, TransformationService>();
         services.AddScoped<SpecialtyService>();
         services.AddScoped<ISpecialtyService>(sp => sp.GetRequiredService<SpecialtyService>());
-        services.AddScoped<ISpecialtyService2>(sp => sp.GetRequiredService<SpecialtyService>());
+        services.AddScoped<ISpecialtyMasterDataService>(sp => sp.GetRequiredService<SpecialtyService>());
         services.AddScoped<ISourceDataExportService, SourceDataExportService>();
         services.AddSingleton<ISourceDataImportService, SourceDataImportService>();
         services.AddScoped<IDataCleansingService, DataCleansingService>();

@@ -37,7 +37,7 @@ public interface ISpecialtyService
     Task<List<SpecialtyListItemDto>> GetCurrentUserSpecialtiesAsync();
 }
 
-public interface ISpecialtyService2
+public interface ISpecialtyMasterDataService
 {
     Task<List<SpecialtyMasterDataListItemDto>> GetSpecialtyMasterDataListAsync(int specialtyId, SpecialtyFilterContext specialtyFilterContext);
     Task<DataTableDefinition> GetDataTableDefinitionForSpecialtyMasterData(int masterDataId, int? specialtyId);

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ElnoVel.SourceData.Specialty;
 
-public class SpecialtyService : ISpecialtyService, ISpecialtyService2
+public class SpecialtyService : ISpecialtyService, ISpecialtyMasterDataService
 {
     private readonly SourceDataDbContext _db;
     private readonly ICurrentUserProvider _currentUserProvider;
