@@ -21,12 +21,12 @@ namespace ElnoVel.SourceData.Web.OData
 
         public override bool TryTranslate(ODataTemplateTranslateContext context)
         {
-            if (!context.RouteValues.TryGetValue("entityset", out var @object))
+            if (!context.RouteValues.TryGetValue("entityset", out var entitySetRouteValue))
             {
                 return false;
             }
 
-            var entitySetName = @object as string;
+            var entitySetName = entitySetRouteValue as string;
 
             // Name match ignores case, so "/datasource" and "/DataSource" resolve to the same set.
             var entitySet = context.Model.EntityContainer.EntitySets().FirstOrDefault(e => string.Equals(entitySetName, e.Name, StringComparison.OrdinalIgnoreCase));

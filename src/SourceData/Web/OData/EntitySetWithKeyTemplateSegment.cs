@@ -23,24 +23,24 @@ namespace ElnoVel.SourceData.Web.OData
 
         public override bool TryTranslate(ODataTemplateTranslateContext context)
         {
-            if (!context.RouteValues.TryGetValue("entityset", out var entitySet))
+            if (!context.RouteValues.TryGetValue("entityset", out var entitySetRouteValue))
             {
                 return false;
             }
 
-            if (!context.RouteValues.TryGetValue("key", out var @object))
+            if (!context.RouteValues.TryGetValue("key", out var keyRouteValue))
             {
                 return false;
             }
 
-            var entitySetName = entitySet as string;
-            var keyValue = @object as string;
+            var entitySetName = entitySetRouteValue as string;
+            var keyValue = keyRouteValue as string;
 
-            var entitySetType = context.Model.EntityContainer.EntitySets().FirstOrDefault(e => string.Equals(entitySetName, e.Name, StringComparison.OrdinalIgnoreCase));
-            if (entitySetType != null)
+            var entitySet = context.Model.EntityContainer.EntitySets().FirstOrDefault(e => string.Equals(entitySetName, e.Name, StringComparison.OrdinalIgnoreCase));
+            if (entitySet != null)
             {
                 // Take the first key property as key
-                var entitySetSegment = new EntitySetSegment(entitySetType);
+                var entitySetSegment = new EntitySetSegment(entitySet);
                 var edmType = entitySetSegment.EntitySet.EntityType();
 
                 var keyProperties = edmType.Key();

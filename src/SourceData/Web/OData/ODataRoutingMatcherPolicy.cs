@@ -142,13 +142,13 @@ namespace ElnoVel.SourceData.Web.OData
                 return null;
             }
 
-            if (!routeValues.TryGetValue("datasource", out var @object))
+            if (!routeValues.TryGetValue("datasource", out var datasourceRouteValue))
             {
                 // No datasource? The route isn't matched yet.
                 return null;
             }
 
-            var datasourceName = @object as string;
+            var datasourceName = datasourceRouteValue as string;
 
             if (datasourceName == null)
             {
@@ -157,8 +157,7 @@ namespace ElnoVel.SourceData.Web.OData
             }
 
             IDataSource? dataSource;
-            // Ids are keyed with Guid-style ToString, so the route value must match that text
-            // exactly.
+            // Keys are the container ids as text, so the route value must match that text exactly.
             dataSourceProvider.DataSources.TryGetValue(datasourceName, out dataSource);
 
             if (dataSource == null)

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.OData.Routing.Template;
 using Microsoft.OData.UriParser;
 using System.Collections.Generic;
 using System.Linq;
-using TypeOfValue = Microsoft.OData.Edm.EdmPrimitiveTypeKind;
 
 namespace ElnoVel.SourceData.Web.OData
 {
@@ -22,13 +21,12 @@ namespace ElnoVel.SourceData.Web.OData
 
             Microsoft.OData.Edm.IEdmEntityType edmType = keySegment!.EdmType as Microsoft.OData.Edm.IEdmEntityType;
 
-            // Despite the variable name this searches structural properties; an entity without
-            // "Name" fails translation.
-            var navigationProperty = edmType!.Properties().FirstOrDefault(p => p.Name == "Name");
-            if (navigationProperty != null)
+            // An entity without "Name" fails translation.
+            var nameProperty = edmType!.Properties().FirstOrDefault(p => p.Name == "Name");
+            if (nameProperty != null)
             {
                 // The cast yields null if "Name" is not a structural property.
-                PropertySegment propertySegment = new PropertySegment(navigationProperty as Microsoft.OData.Edm.IEdmStructuralProperty);
+                PropertySegment propertySegment = new PropertySegment(nameProperty as Microsoft.OData.Edm.IEdmStructuralProperty);
 
                 context.Segments.Add(propertySegment);
 
