@@ -129,12 +129,6 @@ public class DataTransformationController : ControllerBase
             // Passing null for both the step and the row limit asks for the full result of the
             // whole transformation.
             var result = await _transformationService.GetTransformationResultAsync(transformationId, null, null);
-            if (result != null && result.DataTable != null && result.DataTable.Rows != null)
-            {
-                foreach (var dataRow in result.DataTable.Rows)
-                {
-                }
-            }
             // Result and definition responses go through PreventCamelCase, while the plain Ok
             // responses in this controller do not. Clients rely on the property casing of each
             // endpoint, so keep this call consistent when adding endpoints.
@@ -169,12 +163,6 @@ public class DataTransformationController : ControllerBase
             // A null step id previews the whole transformation. rowCountLimit comes from the query
             // string and may be null.
             var result = await _transformationService.GetTransformationPreviewResultAsync(transformationId, null, rowCountLimit);
-            if (result != null && result.DataTable != null && result.DataTable.Rows != null)
-            {
-                foreach(var dataRow in result.DataTable.Rows)
-                {
-                }
-            }
             return Ok(result).PreventCamelCase();
         }
         catch (Exception ex)
@@ -207,12 +195,6 @@ public class DataTransformationController : ControllerBase
         try
         {
             var result = await _transformationService.GetTransformationPreviewResultAsync(transformationId, stepId, rowCountLimit);
-            if(result != null && result.DataTable != null && result.DataTable.Rows != null)
-            {
-                foreach(var dataRow in result.DataTable.Rows)
-                {
-                }
-            }
             return Ok(result).PreventCamelCase();
         }
         catch(Exception ex)
