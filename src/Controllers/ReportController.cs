@@ -579,32 +579,32 @@ public class ReportController : ControllerBase
                 ? JsonConvert.DeserializeObject<DataSourceLoadOptionsBase>(loadOptions)
                 : null;
 
-            ExportSourceDataResult resultStream = new ExportSourceDataResult();
+            ExportSourceDataResult exportResult = new ExportSourceDataResult();
 
             // History export ignores the load options. Normal and TreeList both honour them.
             switch (downloadDataType)
             {
                 case DownloadDataTypes.Normal:
-                    resultStream = await _sourceDataExportService.ExportSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions);
+                    exportResult = await _sourceDataExportService.ExportSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions);
                     break;
                 case DownloadDataTypes.History:
-                    resultStream = await _sourceDataExportService.ExportSourceDataHistoryAsync(dataContainerId, specialtyFilterContext);
+                    exportResult = await _sourceDataExportService.ExportSourceDataHistoryAsync(dataContainerId, specialtyFilterContext);
                     break;
                 case DownloadDataTypes.TreeList:
-                    resultStream = await _sourceDataExportService.ExportTreeListSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions);
+                    exportResult = await _sourceDataExportService.ExportTreeListSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions);
                     break;
                 default:
                     throw new InvalidOperationException($"This {downloadDataType} type of download data is not supported!");
             }
 
             // A caller-supplied name wins over the name the export service chose.
-            string resultFileName = exportResultFileName ?? resultStream.FileName;
+            string resultFileName = exportResultFileName ?? exportResult.FileName;
             string contentType;
             // When the extension is unknown, TryGetContentType leaves contentType null, and the
             // file is sent as application/octet-stream.
             new FileExtensionContentTypeProvider()
                 .TryGetContentType(resultFileName, out contentType);
-            return File(resultStream.Stream, contentType ?? "application/octet-stream", resultFileName);
+            return File(exportResult.Stream, contentType ?? "application/octet-stream", resultFileName);
         }
         catch (SourceDataDefinitionDoesNotExistsException)
         {
@@ -643,11 +643,11 @@ public class ReportController : ControllerBase
                 ? JsonConvert.DeserializeObject<DataSourceLoadOptionsBase>(loadOptions)
                 : null;
 
-            ExportSourceDataResult resultStream = new ExportSourceDataResult();
+            ExportSourceDataResult exportResult = new ExportSourceDataResult();
 
             if (simpleReportTabType == SimpleReportTabType.Initials)
             {
-                resultStream = await _sourceDataExportService.ExportReportSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions);
+                exportResult = await _sourceDataExportService.ExportReportSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions);
             }
             else if (simpleReportTabType == SimpleReportTabType.Modifications)
             {
@@ -655,14 +655,14 @@ public class ReportController : ControllerBase
                 // narrowed by modification type.
                 string? filterPredicateModificationFilters = modificationFilters != null ? GetFilterPredicateModificationFilters(modificationFilters) : null;
 
-                resultStream = await _sourceDataExportService.ExportReportEditSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions, filterPredicateModificationFilters);
+                exportResult = await _sourceDataExportService.ExportReportEditSourceDataAsync(dataContainerId, specialtyFilterContext, deserializedLoadOptions, filterPredicateModificationFilters);
             }
 
-            string resultFileName = exportResultFileName ?? resultStream.FileName;
+            string resultFileName = exportResultFileName ?? exportResult.FileName;
             string contentType;
             new FileExtensionContentTypeProvider()
                 .TryGetContentType(resultFileName, out contentType);
-            return File(resultStream.Stream, contentType ?? "application/octet-stream", resultFileName);
+            return File(exportResult.Stream, contentType ?? "application/octet-stream", resultFileName);
         }
         catch (SourceDataDefinitionDoesNotExistsException)
         {
@@ -767,12 +767,10 @@ public class ReportController : ControllerBase
     [AuthorizeReportAdminSpecialtyOwnerSpecialtyReferent(false)]
     public async Task<IActionResult> ImportExcelUploadToEditReportContainer(int dataContainerTypeId, int dataContainerId, ImportExcelUploadToEditReportContainerInput options)
     {
-        string displayedName = options.DisplayedName;
-        string importedHashId = options.ImportedHashId;
         // SelectedColumns must be non-null, since ToList throws on null.
         var selectedColumns = options.SelectedColumns.ToList();
 
-        var result = await _reportService.ImportExcelUploadToEditReportContainerService(dataContainerTypeId, dataContainerId, importedHashId, selectedColumns, displayedName);
+        var result = await _reportService.ImportExcelUploadToEditReportContainerService(dataContainerTypeId, dataContainerId, options.ImportedHashId, selectedColumns, options.DisplayedName);
         // The end time is stamped after the service returns, in Unix seconds (UTC).
         result.EndProcessingTimestamp = ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds();
 

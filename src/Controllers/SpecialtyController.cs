@@ -362,9 +362,9 @@ public class SpecialtyController : ControllerBase
 	{
 		// The route name speaks of report and specialty ownership, but the result is whatever
 		// IsUserReportOwnerAsync returns for the caller.
-		bool isSpecialtyUser = await _specialtyService.IsUserReportOwnerAsync(reportId);
+		bool isReportOwner = await _specialtyService.IsUserReportOwnerAsync(reportId);
 
-		return Ok(isSpecialtyUser);
+		return Ok(isReportOwner);
 	}
 
 	[HttpGet("Specialty/IsSpecialtyOwnerOnDataContainer/{dataContainerId}")]

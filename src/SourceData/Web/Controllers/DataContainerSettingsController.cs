@@ -139,9 +139,9 @@ namespace ElnoVel.SourceData.Web.Controllers
             try
             {
                 // The whole file is read into memory as one string before deserializing.
-                var temp = await new StreamReader(file.OpenReadStream()).ReadToEndAsync();
+                var json = await new StreamReader(file.OpenReadStream()).ReadToEndAsync();
                 // Deserializing "null" yields null data, which is passed to the service unchanged.
-                var data = JsonConvert.DeserializeObject<DataContainerDefinitionsExportDto>(temp);
+                var data = JsonConvert.DeserializeObject<DataContainerDefinitionsExportDto>(json);
 
                 await _settingsService.ImportDataContainerDefinitionsAndRelationsAsync(data);
             }
